@@ -41,7 +41,7 @@ namespace QuabeLio.Views.Pages
 
         private void VoltarButton_Clicked(object sender, EventArgs e)
         {
-            Application.Current.MainPage = new Pages.Principal();
+            Application.Current.MainPage = new Principal();
         }
 
         private async Task<bool> SalvarDadosSOAP(string movel, string km, string reboque, string agua, string gasoleo, string bateria, string pneu, string observacoes)
@@ -87,7 +87,7 @@ namespace QuabeLio.Views.Pages
                         if (httpResponse?.StatusCode == HttpStatusCode.OK && confirmado)
                         {
                             await DisplayAlert("Aviso", "Dados registrados com sucesso", "OK");
-                            Application.Current.MainPage = new Pages.Principal();
+                            Application.Current.MainPage = new Principal();
                             return true;
                         }
 

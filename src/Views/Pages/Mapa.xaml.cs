@@ -9,6 +9,7 @@ using Xamarin.Forms;
 using Xamarin.Forms.Maps;
 using Xamarin.Forms.Xaml;
 using Location = Xamarin.Essentials.Location;
+using Polyline = Xamarin.Forms.Maps.Polyline;
 
 namespace QuabeLio.Views.Pages;
 
@@ -121,7 +122,7 @@ public partial class Mapa : ContentPage
         // CriarPins.
         map.MoveToRegion(MapSpan.FromCenterAndRadius(positions[0], Distance.FromMiles(50)));
     }
-    private void VoltarButton_Clicked(object sender, EventArgs e)
+    protected virtual void VoltarButton_Clicked(object sender, EventArgs e)
     {
         Application.Current.MainPage = new Frete();
     }

@@ -1,0 +1,35 @@
+using System.Diagnostics;
+using System.IO;
+using Xunit;
+
+namespace QuabeLio.Tests
+{
+    public class ConsentimentoTests
+    {
+        [Fact]
+        public void SimAbreOLogin()
+        {
+            var telefone = Ambiente.Abrir();
+            telefone.EsperarEcra("Uso de dados");
+            telefone.TocarOk("<Sim>");
+            telefone.EsperarEcra("===== Login");
+        }
+
+        [Fact]
+        public void NaoAvisaEFechaOApp()
+        {
+            var inicio = new ProcessStartInfo("dotnet", Path.Combine(System.AppContext.BaseDirectory, "Host.dll"))
+            {
+                RedirectStandardInput = true,
+                RedirectStandardOutput = true,
+            };
+            inicio.Environment["QUABELIO_DADOS"] = Ambiente.Dados;
+            using var host = Process.Start(inicio);
+            host.StandardInput.WriteLine("3");
+            string saida = host.StandardOutput.ReadToEnd();
+            Assert.True(host.WaitForExit(30000));
+            Assert.Contains("É preciso aceitar os termos", saida);
+            Assert.NotEqual(0, host.ExitCode);
+        }
+    }
+}
