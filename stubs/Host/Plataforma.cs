@@ -150,6 +150,13 @@ namespace QuabeLio.Host
         protected override void DisableTimer() => timer?.Dispose();
     }
 
+    sealed class InfoDispositivo : DeviceInfo
+    {
+        public override Size PixelScreenSize => new Size(1080, 2340);
+        public override Size ScaledScreenSize => new Size(360, 780);
+        public override double ScalingFactor => 3;
+    }
+
     sealed class RecursosSistema : ISystemResourcesProvider
     {
         public IResourceDictionary GetSystemResources() => new ResourceDictionary();

@@ -65,7 +65,14 @@ while (true)
             Environment.SetEnvironmentVariable("QUABELIO_FOTO", valor == "" ? null : valor);
             break;
         default:
-            resposta = int.TryParse(partes[0], out int n) ? telefone.Agir(n, valor) : "Comando desconhecido: " + partes[0];
+            try
+            {
+                resposta = int.TryParse(partes[0], out int n) ? telefone.Agir(n, valor) : "Comando desconhecido: " + partes[0];
+            }
+            catch (Exception e)
+            {
+                resposta = "*** Erro não tratado: " + e.Message;
+            }
             break;
     }
     if (resposta != null)

@@ -43,6 +43,8 @@ namespace QuabeLio.Host
             Fila.Invocar(() =>
             {
                 Device.PlatformServices = new ServicosPlataforma(Fila);
+                Device.Info = new InfoDispositivo();
+                Device.SetIdiom(TargetIdiom.Phone);
                 DependencyService.Register<ISystemResourcesProvider, RecursosSistema>();
                 DependencyService.Register<IDeviceIdentityProvider, IdentidadeDispositivo>();
                 MessagingCenter.Subscribe<Page, AlertArguments>(this, Page.AlertSignalName, (pagina, argumentos) =>
@@ -113,7 +115,8 @@ namespace QuabeLio.Host
             alvos.Clear();
             var texto = new StringBuilder();
             var pagina = PaginaVisivel(App.MainPage);
-            texto.AppendLine($"===== {pagina.GetType().Name} =====");
+            var nome = App.MainPage.GetType().Name + (pagina == App.MainPage ? "" : " > " + pagina.GetType().Name);
+            texto.AppendLine($"===== {nome} =====");
             Desenhar(pagina, texto, 0);
             return texto.ToString();
         });

@@ -1,0 +1,9 @@
+// Starts the stand-in on the addresses given (default: http://localhost:8085, Global.url's default).
+using Microsoft.AspNetCore.Builder;
+using Microsoft.Extensions.Hosting;
+using QuabeLio.Server;
+
+var enderecos = args.Length > 0 ? args : new[] { "http://localhost:8085" };
+var app = Servidor.Iniciar(enderecos);
+System.Console.WriteLine("Servidor em " + string.Join(", ", enderecos));
+app.WaitForShutdown();
