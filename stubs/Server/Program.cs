@@ -4,6 +4,6 @@ using Microsoft.Extensions.Hosting;
 using QuabeLio.Server;
 
 var enderecos = args.Length > 0 ? args : new[] { "http://localhost:8085" };
-var app = Servidor.Iniciar(enderecos);
+var servidor = Servidor.Iniciar(enderecos);
 System.Console.WriteLine("Servidor em " + string.Join(", ", enderecos));
-app.WaitForShutdown();
+servidor.Web.WaitForShutdown();

@@ -23,7 +23,12 @@ namespace QuabeLio.Server
         public List<string> Registos { get; } = new List<string>();
         int diasRegistados;
 
-        public static WebApplication Iniciar(params string[] enderecos)
+        public WebApplication Web { get; private set; }
+
+        // The address of its first listener, as bound.
+        public string Endereco => Web.Urls.First();
+
+        public static Servidor Iniciar(params string[] enderecos)
         {
             var builder = WebApplication.CreateBuilder();
             builder.Logging.ClearProviders().AddConsole().SetMinimumLevel(LogLevel.Error);
@@ -39,7 +44,8 @@ namespace QuabeLio.Server
             app.MapGet("/documentos/{ficheiro}", (string ficheiro) =>
                 Results.File(Path.Combine(AppContext.BaseDirectory, "documentos", Path.GetFileName(ficheiro)), "application/pdf"));
             app.StartAsync().GetAwaiter().GetResult();
-            return app;
+            servidor.Web = app;
+            return servidor;
         }
 
         static string Campo(XDocument pedido, string nome) =>

@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using QuabeLio.Host;
+using QuabeLio.Server;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -21,14 +22,38 @@ namespace QuabeLio.Tests
             return new Telefone();
         });
 
-        // The app as it is launched, with no alert left over from another test.
+        static Servidor servidor;
+
+        // The company's service stand-in that the app talks to, started anew with its seed data.
+        public static Servidor Servidor => servidor;
+
+        // The app as it is launched, against a new service stand-in, with no alert left over
+        // from another test.
         public static Telefone Abrir()
         {
             var t = telefone.Value;
+            servidor?.Web.StopAsync().Wait();
+            servidor = Servidor.Iniciar("http://127.0.0.1:0");
+            Environment.SetEnvironmentVariable("QUABELIO_GPS", "41.15,-8.61");
+            Environment.SetEnvironmentVariable("QUABELIO_FOTO", null);
+            Global.url = servidor.Endereco + "/Mob.asmx";
             t.Abrir();
             t.EcraEstavel();
             while (t.Alertas.TryTake(out var antigo))
                 antigo.Responder(false);
+            return t;
+        }
+
+        // Logs in from the consent screen and waits for the main menu.
+        public static Telefone Entrar(string login = "joao", string senha = "1234")
+        {
+            var t = Abrir();
+            t.TocarOk("<Sim>");
+            t.EsperarEcra("===== Login");
+            t.TocarOk("Utilizador:", login);
+            t.TocarOk("Senha:", senha);
+            t.TocarOk("<Entrar>");
+            t.EsperarEcra("Matrícula:");
             return t;
         }
 
@@ -48,6 +73,24 @@ namespace QuabeLio.Tests
         {
             Assert.True(t.Alertas.TryTake(out var alerta, TimeSpan.FromSeconds(15)), "Nenhum alerta apareceu");
             return alerta;
+        }
+
+        // What the action printed, as the stand-ins print the addresses a phone would open.
+        public static string Consola(Action accao)
+        {
+            var antes = Console.Out;
+            var escrito = new StringWriter();
+            Console.SetOut(escrito);
+            try
+            {
+                accao();
+                telefone.Value.EcraEstavel();
+            }
+            finally
+            {
+                Console.SetOut(antes);
+            }
+            return escrito.ToString();
         }
 
         public static void TocarOk(this Telefone t, string texto, string valor = null) => Assert.Null(t.Tocar(texto, valor));

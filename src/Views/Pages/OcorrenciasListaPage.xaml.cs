@@ -145,6 +145,11 @@ namespace QuabeLio.Views.Pages
             Application.Current.MainPage = new Principal();
         }
 
+        private void OnNovaOcorrenciaClicked(object sender, EventArgs e)
+        {
+            Application.Current.MainPage = new OcorrenciasPage();
+        }
+
         // Navegar para página com testemunhos para a ocorrência selecionada
         private void OnTestemunhosClicked(object sender, EventArgs e)
         {
