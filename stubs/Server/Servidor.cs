@@ -48,6 +48,13 @@ namespace QuabeLio.Server
             return servidor;
         }
 
+        // A day already open for that user, as if started on another phone.
+        public void AbrirDia(string login)
+        {
+            lock (this)
+                dados["utilizadores"].AsArray().First(u => (string)u["login"] == login)["inicioDiaAberto"] = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ");
+        }
+
         static string Campo(XDocument pedido, string nome) =>
             pedido.Descendants().FirstOrDefault(e => e.Name.LocalName == nome)?.Value ?? "";
 

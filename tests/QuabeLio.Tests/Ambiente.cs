@@ -29,11 +29,14 @@ namespace QuabeLio.Tests
 
         // The app as it is launched, against a new service stand-in, with no alert left over
         // from another test.
-        public static Telefone Abrir()
+        public static Telefone Abrir(bool novoServidor = true)
         {
             var t = telefone.Value;
-            servidor?.Web.StopAsync().Wait();
-            servidor = Servidor.Iniciar("http://127.0.0.1:0");
+            if (novoServidor || servidor == null)
+            {
+                servidor?.Web.StopAsync().Wait();
+                servidor = Servidor.Iniciar("http://127.0.0.1:0");
+            }
             Environment.SetEnvironmentVariable("QUABELIO_GPS", "41.15,-8.61");
             Environment.SetEnvironmentVariable("QUABELIO_FOTO", null);
             Global.url = servidor.Endereco + "/Mob.asmx";
@@ -45,9 +48,9 @@ namespace QuabeLio.Tests
         }
 
         // Logs in from the consent screen and waits for the main menu.
-        public static Telefone Entrar(string login = "joao", string senha = "1234")
+        public static Telefone Entrar(string login = "joao", string senha = "1234", bool novoServidor = true)
         {
-            var t = Abrir();
+            var t = Abrir(novoServidor);
             t.TocarOk("<Sim>");
             t.EsperarEcra("===== Login");
             t.TocarOk("Utilizador:", login);

@@ -1,0 +1,60 @@
+using Xunit;
+
+namespace QuabeLio.Tests
+{
+    public class OcorrenciasTests
+    {
+        [Fact]
+        public void TestemunhoDeUmaOcorrenciaDaLista()
+        {
+            var telefone = Ambiente.Entrar();
+            telefone.TocarOk("<Ocorrências>");
+            var lista = telefone.EsperarEcra("Nr: 301");
+            Assert.Contains("Tipo: Avaria", lista);
+            telefone.TocarOk("<Adicionar Testemunho>");
+            telefone.EsperarEcra("Testemunho da Ocorrência");
+
+            telefone.TocarOk("<Enviar Testemunho>");
+            var alerta = telefone.EsperarAlerta();
+            Assert.Equal("Digite o testemunho.", alerta.Mensagem);
+            alerta.Responder(false);
+
+            telefone.TocarOk("Escreva aqui o testemunho", "Vi o camião parado & sinalizado");
+            telefone.TocarOk("<Enviar Testemunho>");
+            alerta = telefone.EsperarAlerta();
+            Assert.Equal("Testemunho enviado.", alerta.Mensagem);
+            alerta.Responder(false);
+            telefone.EsperarEcra("Nr: 301");
+            Assert.Contains("Testemunho da ocorrência 301: Vi o camião parado & sinalizado", Ambiente.Servidor.Registos);
+        }
+
+        [Fact]
+        public void NovaOcorrenciaEntraNaLista()
+        {
+            var telefone = Ambiente.Entrar();
+            telefone.TocarOk("<Ocorrências>");
+            telefone.EsperarEcra("Nr: 301");
+            telefone.TocarOk("<Nova Ocorrência>");
+            var ecra = telefone.EsperarEcra("1=Espanha");
+            Assert.Contains("1=Avaria", ecra);
+            Assert.Contains("1=GNR", ecra);
+            Assert.Contains("1=Falha mecânica", ecra);
+
+            telefone.TocarOk("0=Acidente", "Avaria");
+            telefone.TocarOk("0=Nenhuma", "GNR");
+            telefone.TocarOk("0=Mau tempo", "Falha mecânica");
+            telefone.TocarOk("(texto)", "Travões sem pressão");
+            telefone.TocarOk("<Salvar>");
+            var alerta = telefone.EsperarAlerta();
+            Assert.Equal("Ocorrência salva com sucesso!", alerta.Mensagem);
+            alerta.Responder(false);
+            alerta = telefone.EsperarAlerta();
+            Assert.Equal("Deseja adicionar uma foto para esta ocorrência?", alerta.Mensagem);
+            alerta.Responder(false);
+
+            var lista = telefone.EsperarEcra("Nr: 302");
+            Assert.Contains("Observações: Travões sem pressão", lista);
+            Assert.Contains("Ocorrência 302: AV, PT, GNR, MC", Ambiente.Servidor.Registos);
+        }
+    }
+}
