@@ -68,6 +68,7 @@ namespace QuabeLio.Host
                     Mostrar(app.MainPage);
             };
             Mostrar(app.MainPage);
+            app.SendStart();
         });
 
         // A page becomes visible: it is now drawn by the platform, and it appears.

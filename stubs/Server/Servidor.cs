@@ -4,9 +4,11 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Globalization;
 using System.Linq;
 using System.Security;
 using System.Text;
+using System.Security.Cryptography.X509Certificates;
 using System.Text.Json.Nodes;
 using System.Xml.Linq;
 using Microsoft.AspNetCore.Builder;
@@ -33,6 +35,12 @@ namespace QuabeLio.Server
             var builder = WebApplication.CreateBuilder();
             builder.Logging.ClearProviders().AddConsole().SetMinimumLevel(LogLevel.Error);
             builder.WebHost.UseUrls(enderecos);
+            // HTTPS, for the addresses that the app calls by fixed name, with the certificate
+            // that stubs/preparar makes.
+            string certificado = Environment.GetEnvironmentVariable("QUABELIO_CERTIFICADO");
+            if (certificado != null)
+                builder.WebHost.ConfigureKestrel(k => k.ConfigureHttpsDefaults(h => h.ServerCertificate =
+                    X509Certificate2.CreateFromPemFile(Path.Combine(certificado, "servidor.pem"), Path.Combine(certificado, "servidor.key"))));
             var app = builder.Build();
             var servidor = new Servidor();
             app.MapPost("/{**caminho}", async (HttpRequest pedido) =>
@@ -41,11 +49,60 @@ namespace QuabeLio.Server
                 lock (servidor)
                     return servidor.Responder(corpo, $"{pedido.Scheme}://{pedido.Host}");
             });
+            app.MapGet("/maps/api/geocode/json", (HttpRequest pedido) =>
+            {
+                servidor.Registos.Add("geocode " + pedido.QueryString);
+                var local = servidor.dados["locais"][(string)pedido.Query["place_id"] ?? ""];
+                return local == null
+                    ? Results.Json(new { results = Array.Empty<object>(), status = "ZERO_RESULTS" })
+                    : Results.Json(new { results = new[] { new { formatted_address = (string)local["nome"], geometry = new { location = new { lat = (double)local["lat"], lng = (double)local["lng"] } } } }, status = "OK" });
+            });
+            app.MapGet("/maps/api/directions/json", (HttpRequest pedido) =>
+            {
+                servidor.Registos.Add("directions " + pedido.QueryString);
+                var pontos = new List<double[]> { Coordenadas(pedido.Query["origin"]) };
+                foreach (var paragem in ((string)pedido.Query["waypoints"] ?? "").Split('|', StringSplitOptions.RemoveEmptyEntries))
+                {
+                    var local = servidor.dados["locais"][paragem.Replace("place_id:", "")];
+                    if (local != null)
+                        pontos.Add(new[] { (double)local["lat"], (double)local["lng"] });
+                }
+                pontos.Add(Coordenadas(pedido.Query["destination"]));
+                return Results.Json(new { routes = new[] { new { overview_polyline = new { points = Codificar(pontos) } } }, status = "OK" });
+            });
+            app.MapGet("/versoes.json", () => Results.File(Path.Combine(AppContext.BaseDirectory, "versoes.json"), "application/json"));
             app.MapGet("/documentos/{ficheiro}", (string ficheiro) =>
                 Results.File(Path.Combine(AppContext.BaseDirectory, "documentos", Path.GetFileName(ficheiro)), "application/pdf"));
             app.StartAsync().GetAwaiter().GetResult();
             servidor.Web = app;
             return servidor;
+        }
+
+        static double[] Coordenadas(string texto) =>
+            texto.Split(',').Select(v => double.Parse(v.Trim(), CultureInfo.InvariantCulture)).ToArray();
+
+        // Google's encoded polyline: each coordinate in 1e-5 degrees, as the change from the
+        // point before, sign in the lowest bit, in 5-bit chunks (0x20 = more follow) plus 63.
+        static string Codificar(IEnumerable<double[]> pontos)
+        {
+            var texto = new StringBuilder();
+            long anteriorLat = 0, anteriorLng = 0;
+            foreach (var ponto in pontos)
+            {
+                long lat = (long)Math.Round(ponto[0] * 1e5), lng = (long)Math.Round(ponto[1] * 1e5);
+                foreach (long delta in new[] { lat - anteriorLat, lng - anteriorLng })
+                {
+                    long valor = delta < 0 ? ~(delta << 1) : delta << 1;
+                    while (valor >= 0x20)
+                    {
+                        texto.Append((char)((0x20 | (valor & 0x1f)) + 63));
+                        valor >>= 5;
+                    }
+                    texto.Append((char)(valor + 63));
+                }
+                (anteriorLat, anteriorLng) = (lat, lng);
+            }
+            return texto.ToString();
         }
 
         // A day already open for that user, as if started on another phone.
@@ -138,7 +195,7 @@ namespace QuabeLio.Server
                     if (accao == "Trans.GetIntermediateRoute")
                     {
                         var paragens = frete["Paragens"].AsArray().Select(p => $"{{location: {{placeId: \"{p}\"}}, stopover: true}}");
-                        return Resultado(coordenadas + $"<Rota>[{SecurityElement.Escape(string.Join(", ", paragens))}]</Rota>");
+                        return Resultado(coordenadas + $"<Rota>[{string.Join(", ", paragens)}]</Rota>");
                     }
                     var campos = Texto(frete).Select(c => c.Key == "Origem" || c.Key == "Destino"
                         ? new KeyValuePair<string, string>(c.Key, (string)locais[c.Value]["nome"]) : c);

@@ -35,15 +35,18 @@ namespace QuabeLio.Tests
             if (novoServidor || servidor == null)
             {
                 servidor?.Web.StopAsync().Wait();
-                servidor = Servidor.Iniciar("http://127.0.0.1:0");
+                servidor = Servidor.Iniciar("http://127.0.0.1:0", "https://127.0.0.1:443");
             }
             Environment.SetEnvironmentVariable("QUABELIO_GPS", "41.15,-8.61");
             Environment.SetEnvironmentVariable("QUABELIO_FOTO", null);
             Global.url = servidor.Endereco + "/Mob.asmx";
-            t.Abrir();
-            t.EcraEstavel();
             while (t.Alertas.TryTake(out var antigo))
                 antigo.Responder(false);
+            t.Abrir();
+            // On start the app offers the newer version that the versions list has.
+            var atualizacao = t.EsperarAlerta();
+            Assert.Equal("Atualização", atualizacao.Titulo);
+            atualizacao.Responder(false);
             return t;
         }
 

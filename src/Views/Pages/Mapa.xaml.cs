@@ -177,6 +177,7 @@ public partial class Mapa : ContentPage
 
         myMap.Pins.Add(pin1);
         myMap.Pins.Add(pin2);
+        myMap.Pins.Add(pin3);
 
         double minLatitude = Math.Min(pin1.Position.Latitude, pin2.Position.Latitude);
         double maxLatitude = Math.Max(pin1.Position.Latitude, pin2.Position.Latitude);
