@@ -1,4 +1,6 @@
 using System;
+using System.Diagnostics;
+using System.Net.Sockets;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -23,6 +25,44 @@ namespace QuabeLio.Tests
         });
 
         static Servidor servidor;
+        static Process ftp;
+
+        // The folder that the photos' FTP stand-in stores into.
+        public static readonly string Ftp = Directory.CreateTempSubdirectory("quabelio-ftp").FullName;
+
+        // Starts the photos' FTP stand-in (stubs/ftp.py) on port 21, if it is not running.
+        public static void IniciarFtp()
+        {
+            if (ftp != null && !ftp.HasExited)
+                return;
+            var pasta = new DirectoryInfo(AppContext.BaseDirectory);
+            while (!File.Exists(Path.Combine(pasta.FullName, "stubs", "ftp.py")))
+                pasta = pasta.Parent;
+            ftp = Process.Start(new ProcessStartInfo("/usr/bin/python3") { ArgumentList = { Path.Combine(pasta.FullName, "stubs", "ftp.py"), Ftp }, RedirectStandardError = true });
+            ftp.BeginErrorReadLine();
+            AppDomain.CurrentDomain.ProcessExit += (s, e) => PararFtp();
+            for (int i = 0; i < 50; i++)
+            {
+                try
+                {
+                    new TcpClient("127.0.0.1", 21).Dispose();
+                    return;
+                }
+                catch (SocketException)
+                {
+                    Thread.Sleep(100);
+                }
+            }
+        }
+
+        public static void PararFtp()
+        {
+            if (ftp != null && !ftp.HasExited)
+            {
+                ftp.Kill();
+                ftp.WaitForExit();
+            }
+        }
 
         // The company's service stand-in that the app talks to, started anew with its seed data.
         public static Servidor Servidor => servidor;

@@ -162,6 +162,19 @@ namespace QuabeLio.Views.Pages
             }
         }
 
+        // As fotos abrem dentro de uma NavigationPage com a lista por baixo, para que Fechar volte a ela.
+        private async void OnFotosClicked(object sender, EventArgs e)
+        {
+            if ((sender as Button)?.BindingContext is Ocorrencia ocorrencia)
+            {
+                if (!(Parent is NavigationPage))
+                {
+                    Application.Current.MainPage = new NavigationPage(new OcorrenciasListaPage());
+                }
+                await Application.Current.MainPage.Navigation.PushAsync(new FotosPage(ocorrencia.Numero.ToString()));
+            }
+        }
+
         public class Ocorrencia
         {
             public bool Selecionado { get; set; }

@@ -1,0 +1,118 @@
+using System;
+using System.IO;
+using System.Linq;
+using SkiaSharp;
+using Xunit;
+
+namespace QuabeLio.Tests
+{
+    public class FotosTests
+    {
+        // An image file, as the device stand-in's camera hands it over.
+        static string Foto()
+        {
+            string caminho = Path.Combine(Ambiente.Dados, "foto.png");
+            using (var imagem = new SKBitmap(64, 48))
+            {
+                imagem.Erase(SKColors.OrangeRed);
+                File.WriteAllBytes(caminho, imagem.Encode(SKEncodedImageFormat.Png, 100).ToArray());
+            }
+            Environment.SetEnvironmentVariable("QUABELIO_FOTO", caminho);
+            return caminho;
+        }
+
+        [Fact]
+        public void CameraComprimeEEnviaAFotoDoFrete()
+        {
+            Ambiente.IniciarFtp();
+            Ambiente.Abrir();
+            Ambiente.Servidor.AbrirDia("joao");
+            var telefone = Ambiente.Entrar(novoServidor: false);
+            telefone.TocarOk("<Frete>");
+            telefone.EsperarEcra("OS 40512");
+            telefone.TocarOk("<Voltar>");
+            telefone.TocarOk("<Câmera>");
+            telefone.EsperarEcra("OS 40512");
+            telefone.TocarOk("<OK>");
+            telefone.EsperarEcra("<Enviar> (desativado)");
+            Foto();
+            telefone.TocarOk("<Foto>");
+            Assert.Contains("(imagem: foto)", telefone.EsperarEcra("<Enviar>\n"));
+
+            foreach (bool outra in new[] { true, false })
+            {
+                telefone.TocarOk("<Enviar>");
+                var alerta = telefone.EsperarAlerta();
+                Assert.Equal("Foto enviada com sucesso!", alerta.Mensagem);
+                alerta.Responder(false);
+                alerta = telefone.EsperarAlerta();
+                Assert.Equal("Deseja enviar outra foto?", alerta.Mensagem);
+                alerta.Responder(outra);
+                var ecra = telefone.EsperarEcra("OS 40512");
+                Assert.Equal(outra, ecra.Contains("<Enviar>\n"));
+                Assert.Equal(outra, ecra.Contains("<Galeria>"));
+            }
+
+            var enviadas = Directory.GetFiles(Ambiente.Ftp, "*_40512.jpeg");
+            Assert.Equal(2, enviadas.Length);
+            byte[] jpeg = File.ReadAllBytes(enviadas[0]);
+            Assert.Equal(new byte[] { 0xFF, 0xD8 }, jpeg.Take(2));
+            using (var enviada = SKBitmap.Decode(jpeg))
+                Assert.Equal((64, 48), (enviada.Width, enviada.Height));
+        }
+
+        [Fact]
+        public void FotoDaOcorrenciaVaiParaASuaPasta()
+        {
+            Ambiente.IniciarFtp();
+            var telefone = Ambiente.Entrar();
+            telefone.TocarOk("<Ocorrências>");
+            telefone.EsperarEcra("Nr: 301");
+            telefone.TocarOk("<Fotos>");
+            telefone.EsperarEcra("Fotos da ocorrência");
+            Foto();
+            telefone.TocarOk("<Tirar Foto>");
+            var alerta = telefone.EsperarAlerta();
+            Assert.Equal("Foto capturada e salva localmente!", alerta.Mensagem);
+            alerta.Responder(false);
+            Assert.Contains("(imagem: " + Xamarin.Essentials.FileSystem.CacheDirectory + "/foto_", telefone.EsperarEcra("<Enviar Foto>\n"));
+
+            telefone.TocarOk("<Enviar Foto>");
+            alerta = telefone.EsperarAlerta();
+            Assert.Equal("Foto enviada para o servidor com sucesso!", alerta.Mensagem);
+            alerta.Responder(false);
+            Assert.Single(Directory.GetFiles(Path.Combine(Ambiente.Ftp, "301"), "foto_*.jpg"));
+
+            telefone.TocarOk("<Fechar>");
+            telefone.EsperarEcra("Nr: 301");
+        }
+
+        [Fact]
+        public void EnviarFotoSemFotoOuSemServidorAvisa()
+        {
+            var telefone = Ambiente.Entrar();
+            telefone.TocarOk("<Ocorrências>");
+            telefone.EsperarEcra("Nr: 301");
+            telefone.TocarOk("<Fotos>");
+            telefone.EsperarEcra("Fotos da ocorrência");
+            Foto();
+            telefone.TocarOk("<Tirar Foto>");
+            telefone.EsperarAlerta().Responder(false);
+            var linha = telefone.EsperarEcra("<Enviar Foto>\n").Split('\n').First(l => l.Contains("(imagem: "));
+            File.Delete(linha.Substring(linha.IndexOf("(imagem: ") + 9).TrimEnd(')'));
+            telefone.TocarOk("<Enviar Foto>");
+            var alerta = telefone.EsperarAlerta();
+            Assert.Equal("Nenhuma foto disponível para enviar!", alerta.Mensagem);
+            alerta.Responder(false);
+
+            // A new photo, and the server gone.
+            telefone.TocarOk("<Tirar Foto>");
+            telefone.EsperarAlerta().Responder(false);
+            Ambiente.PararFtp();
+            telefone.TocarOk("<Enviar Foto>");
+            alerta = telefone.EsperarAlerta();
+            Assert.Equal("Erro FTP", alerta.Titulo);
+            alerta.Responder(false);
+        }
+    }
+}
