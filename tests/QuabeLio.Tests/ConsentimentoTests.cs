@@ -18,6 +18,8 @@ namespace QuabeLio.Tests
         [Fact]
         public void NaoAvisaEFechaOApp()
         {
+            // No versions list answers, so the first screen has no update alert over it.
+            Ambiente.Servidor?.Web.StopAsync().Wait();
             var inicio = new ProcessStartInfo("dotnet", Path.Combine(System.AppContext.BaseDirectory, "Host.dll"))
             {
                 RedirectStandardInput = true,
@@ -26,6 +28,7 @@ namespace QuabeLio.Tests
             inicio.Environment["QUABELIO_DADOS"] = Ambiente.Dados;
             using var host = Process.Start(inicio);
             host.StandardInput.WriteLine("3");
+            host.StandardInput.Close();
             string saida = host.StandardOutput.ReadToEnd();
             Assert.True(host.WaitForExit(30000));
             Assert.Contains("É preciso aceitar os termos", saida);
