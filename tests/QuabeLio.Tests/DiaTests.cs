@@ -42,7 +42,9 @@ namespace QuabeLio.Tests
             var menu = telefone.EsperarEcra("<Fim dia>");
             Assert.Contains("<Início dia> (desativado)", menu);
             Assert.DoesNotContain("<Frete> (desativado)", menu);
-            Assert.Contains(Ambiente.Servidor.Registos, r => r.StartsWith("Início KM 120500 em 41.15,-8.61 pelo "));
+            // The device id is the one that the phone's platform project gives (the host's: this machine's id).
+            string id = Guid.Parse(System.IO.File.ReadAllText("/etc/machine-id").Trim()).ToString("D");
+            Assert.Contains("Início KM 120500 em 41.15,-8.61 pelo " + id, Ambiente.Servidor.Registos);
 
             Assert.Equal("Dados registrados com sucesso", Registar(telefone, "<Fim dia>"));
             menu = telefone.EsperarEcra("<Fim dia> (desativado)");
