@@ -139,6 +139,14 @@ namespace QuabeLio.Tests
             return escrito.ToString();
         }
 
+        // Waits for the alert, checks its message and answers it.
+        public static void ResponderAlerta(this Telefone t, string mensagem, bool aceitar = false)
+        {
+            var alerta = t.EsperarAlerta();
+            Assert.Equal(mensagem, alerta.Mensagem);
+            alerta.Responder(aceitar);
+        }
+
         public static void TocarOk(this Telefone t, string texto, string valor = null) => Assert.Null(t.Tocar(texto, valor));
     }
 }

@@ -65,9 +65,7 @@ namespace QuabeLio.Tests
             PreencherDia(telefone);
             telefone.TocarOk("Km:", "");
             telefone.TocarOk("<OK>");
-            alerta = telefone.EsperarAlerta();
-            Assert.Equal("Preencha os campos", alerta.Mensagem);
-            alerta.Responder(false);
+            telefone.ResponderAlerta("Preencha os campos");
 
             Environment.SetEnvironmentVariable("QUABELIO_GPS", null);
             telefone.TocarOk("Km:", "120500");
@@ -85,9 +83,7 @@ namespace QuabeLio.Tests
             telefone.EsperarEcra("Está tudo bem?");
             PreencherDia(telefone);
             telefone.TocarOk("<OK>");
-            var alerta = telefone.EsperarAlerta();
-            Assert.Equal("Não existe um dia iniciado.", alerta.Mensagem);
-            alerta.Responder(false);
+            telefone.ResponderAlerta("Não existe um dia iniciado.");
         }
 
         static bool Confirma(string resposta, out string mensagem)

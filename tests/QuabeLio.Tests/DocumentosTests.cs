@@ -50,9 +50,7 @@ namespace QuabeLio.Tests
             telefone.TocarOk("← Voltar");
             telefone.EsperarEcra("Selecionar Mês");
             telefone.TocarOk("(escolher)");
-            var alerta = telefone.EsperarAlerta();
-            Assert.Equal("Não existem documentos para este mês", alerta.Mensagem);
-            alerta.Responder(false);
+            telefone.ResponderAlerta("Não existem documentos para este mês");
         }
     }
 }

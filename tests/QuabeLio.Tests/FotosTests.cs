@@ -42,12 +42,8 @@ namespace QuabeLio.Tests
             foreach (bool outra in new[] { true, false })
             {
                 telefone.TocarOk("<Enviar>");
-                var alerta = telefone.EsperarAlerta();
-                Assert.Equal("Foto enviada com sucesso!", alerta.Mensagem);
-                alerta.Responder(false);
-                alerta = telefone.EsperarAlerta();
-                Assert.Equal("Deseja enviar outra foto?", alerta.Mensagem);
-                alerta.Responder(outra);
+                telefone.ResponderAlerta("Foto enviada com sucesso!");
+                telefone.ResponderAlerta("Deseja enviar outra foto?", outra);
                 var ecra = telefone.EsperarEcra("OS 40512");
                 Assert.Equal(outra, ecra.Contains("<Enviar>\n"));
                 Assert.Equal(outra, ecra.Contains("<Galeria>"));
@@ -61,10 +57,9 @@ namespace QuabeLio.Tests
                 Assert.Equal((64, 48), (enviada.Width, enviada.Height));
         }
 
-        [Fact]
-        public void FotoDaOcorrenciaVaiParaASuaPasta()
+        // The photos of incident 301, opened from the list, with a photo taken.
+        static Host.Telefone FotoTiradaNaOcorrencia301()
         {
-            Ambiente.IniciarFtp();
             var telefone = Ambiente.Entrar();
             telefone.TocarOk("<Ocorrências>");
             telefone.EsperarEcra("Nr: 301");
@@ -72,15 +67,19 @@ namespace QuabeLio.Tests
             telefone.EsperarEcra("Fotos da ocorrência");
             Foto();
             telefone.TocarOk("<Tirar Foto>");
-            var alerta = telefone.EsperarAlerta();
-            Assert.Equal("Foto capturada e salva localmente!", alerta.Mensagem);
-            alerta.Responder(false);
+            telefone.ResponderAlerta("Foto capturada e salva localmente!");
+            return telefone;
+        }
+
+        [Fact]
+        public void FotoDaOcorrenciaVaiParaASuaPasta()
+        {
+            Ambiente.IniciarFtp();
+            var telefone = FotoTiradaNaOcorrencia301();
             Assert.Contains("(imagem: " + Xamarin.Essentials.FileSystem.CacheDirectory + "/foto_", telefone.EsperarEcra("<Enviar Foto>\n"));
 
             telefone.TocarOk("<Enviar Foto>");
-            alerta = telefone.EsperarAlerta();
-            Assert.Equal("Foto enviada para o servidor com sucesso!", alerta.Mensagem);
-            alerta.Responder(false);
+            telefone.ResponderAlerta("Foto enviada para o servidor com sucesso!");
             Assert.Single(Directory.GetFiles(Path.Combine(Ambiente.Ftp, "301"), "foto_*.jpg"));
 
             telefone.TocarOk("<Fechar>");
@@ -90,27 +89,18 @@ namespace QuabeLio.Tests
         [Fact]
         public void EnviarFotoSemFotoOuSemServidorAvisa()
         {
-            var telefone = Ambiente.Entrar();
-            telefone.TocarOk("<Ocorrências>");
-            telefone.EsperarEcra("Nr: 301");
-            telefone.TocarOk("<Fotos>");
-            telefone.EsperarEcra("Fotos da ocorrência");
-            Foto();
-            telefone.TocarOk("<Tirar Foto>");
-            telefone.EsperarAlerta().Responder(false);
+            var telefone = FotoTiradaNaOcorrencia301();
             var linha = telefone.EsperarEcra("<Enviar Foto>\n").Split('\n').First(l => l.Contains("(imagem: "));
             File.Delete(linha.Substring(linha.IndexOf("(imagem: ") + 9).TrimEnd(')'));
             telefone.TocarOk("<Enviar Foto>");
-            var alerta = telefone.EsperarAlerta();
-            Assert.Equal("Nenhuma foto disponível para enviar!", alerta.Mensagem);
-            alerta.Responder(false);
+            telefone.ResponderAlerta("Nenhuma foto disponível para enviar!");
 
             // A new photo, and the server gone.
             telefone.TocarOk("<Tirar Foto>");
             telefone.EsperarAlerta().Responder(false);
             Ambiente.PararFtp();
             telefone.TocarOk("<Enviar Foto>");
-            alerta = telefone.EsperarAlerta();
+            var alerta = telefone.EsperarAlerta();
             Assert.Equal("Erro FTP", alerta.Titulo);
             alerta.Responder(false);
         }

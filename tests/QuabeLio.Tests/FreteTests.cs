@@ -47,9 +47,7 @@ namespace QuabeLio.Tests
         {
             var telefone = Ambiente.Entrar("maria", "abcd");
             telefone.Fila.Invocar(() => telefone.App.MainPage = new Views.Pages.Frete());
-            var alerta = telefone.EsperarAlerta();
-            Assert.Equal("Não existe frete para este veículo", alerta.Mensagem);
-            alerta.Responder(false);
+            telefone.ResponderAlerta("Não existe frete para este veículo");
         }
 
         [Fact]
@@ -69,16 +67,12 @@ namespace QuabeLio.Tests
             telefone.TocarOk("<Combustível>");
             telefone.EsperarEcra("Litros*");
             telefone.TocarOk("<OK>");
-            var alerta = telefone.EsperarAlerta();
-            Assert.Equal("Preencha os campos", alerta.Mensagem);
-            alerta.Responder(false);
+            telefone.ResponderAlerta("Preencha os campos");
 
             telefone.TocarOk("Km:", "120600");
             telefone.TocarOk("Quantidade:", "85,5");
             telefone.TocarOk("<OK>");
-            alerta = telefone.EsperarAlerta();
-            Assert.Equal("Dados registrados com sucesso", alerta.Mensagem);
-            alerta.Responder(false);
+            telefone.ResponderAlerta("Dados registrados com sucesso");
             telefone.EsperarEcra("Matrícula:");
             Assert.Contains("Combustível 85.5 l, KM 120600, em 41.15,-8.61", Ambiente.Servidor.Registos);
         }
@@ -90,15 +84,11 @@ namespace QuabeLio.Tests
             telefone.TocarOk("<Mensagem>");
             telefone.EsperarEcra("Escreva a mensagem");
             telefone.TocarOk("<Enviar>");
-            var alerta = telefone.EsperarAlerta();
-            Assert.Equal("Escreva a mensagem.", alerta.Mensagem);
-            alerta.Responder(false);
+            telefone.ResponderAlerta("Escreva a mensagem.");
 
             telefone.TocarOk("Escreva a mensagem", "Atraso de 30 minutos <A1>");
             telefone.TocarOk("<Enviar>");
-            alerta = telefone.EsperarAlerta();
-            Assert.Equal("Mensagem enviada.", alerta.Mensagem);
-            alerta.Responder(false);
+            telefone.ResponderAlerta("Mensagem enviada.");
             telefone.EsperarEcra("Matrícula:");
             Assert.Contains("Mensagem: Atraso de 30 minutos <A1>", Ambiente.Servidor.Registos);
         }

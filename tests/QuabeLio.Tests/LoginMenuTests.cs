@@ -25,16 +25,12 @@ namespace QuabeLio.Tests
             telefone.TocarOk("<Sim>");
             telefone.EsperarEcra("===== Login");
             telefone.TocarOk("<Entrar>");
-            var alerta = telefone.EsperarAlerta();
-            Assert.Equal("Preencha os campos", alerta.Mensagem);
-            alerta.Responder(false);
+            telefone.ResponderAlerta("Preencha os campos");
 
             telefone.TocarOk("Utilizador:", "joao");
             telefone.TocarOk("Senha:", "errada");
             telefone.TocarOk("<Entrar>");
-            alerta = telefone.EsperarAlerta();
-            Assert.Equal("Utilizador ou senha inválidos", alerta.Mensagem);
-            alerta.Responder(false);
+            telefone.ResponderAlerta("Utilizador ou senha inválidos");
             telefone.EsperarEcra("===== Login");
         }
 

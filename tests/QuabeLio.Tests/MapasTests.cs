@@ -68,9 +68,7 @@ namespace QuabeLio.Tests
             string saida = Ambiente.Consola(() =>
             {
                 telefone.Abrir();
-                var alerta = telefone.EsperarAlerta();
-                Assert.Equal("A versão 4.2.0 está disponível. Deseja baixar?", alerta.Mensagem);
-                alerta.Responder(true);
+                telefone.ResponderAlerta("A versão 4.2.0 está disponível. Deseja baixar?", true);
             });
             Assert.Contains("[abrir] https://app.norsalia.example/downloads/quabelio-4.2.0.apk", saida);
         }

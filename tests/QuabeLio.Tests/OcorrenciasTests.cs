@@ -15,15 +15,11 @@ namespace QuabeLio.Tests
             telefone.EsperarEcra("Testemunho da Ocorrência");
 
             telefone.TocarOk("<Enviar Testemunho>");
-            var alerta = telefone.EsperarAlerta();
-            Assert.Equal("Digite o testemunho.", alerta.Mensagem);
-            alerta.Responder(false);
+            telefone.ResponderAlerta("Digite o testemunho.");
 
             telefone.TocarOk("Escreva aqui o testemunho", "Vi o camião parado & sinalizado");
             telefone.TocarOk("<Enviar Testemunho>");
-            alerta = telefone.EsperarAlerta();
-            Assert.Equal("Testemunho enviado.", alerta.Mensagem);
-            alerta.Responder(false);
+            telefone.ResponderAlerta("Testemunho enviado.");
             telefone.EsperarEcra("Nr: 301");
             Assert.Contains("Testemunho da ocorrência 301: Vi o camião parado & sinalizado", Ambiente.Servidor.Registos);
         }
@@ -45,12 +41,8 @@ namespace QuabeLio.Tests
             telefone.TocarOk("0=Mau tempo", "Falha mecânica");
             telefone.TocarOk("(texto)", "Travões sem pressão");
             telefone.TocarOk("<Salvar>");
-            var alerta = telefone.EsperarAlerta();
-            Assert.Equal("Ocorrência salva com sucesso!", alerta.Mensagem);
-            alerta.Responder(false);
-            alerta = telefone.EsperarAlerta();
-            Assert.Equal("Deseja adicionar uma foto para esta ocorrência?", alerta.Mensagem);
-            alerta.Responder(false);
+            telefone.ResponderAlerta("Ocorrência salva com sucesso!");
+            telefone.ResponderAlerta("Deseja adicionar uma foto para esta ocorrência?");
 
             var lista = telefone.EsperarEcra("Nr: 302");
             Assert.Contains("Observações: Travões sem pressão", lista);
