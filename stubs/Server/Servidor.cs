@@ -51,7 +51,8 @@ namespace QuabeLio.Server
             });
             app.MapGet("/maps/api/geocode/json", (HttpRequest pedido) =>
             {
-                servidor.Registos.Add("geocode " + pedido.QueryString);
+                lock (servidor)
+                    servidor.Registos.Add("geocode " + pedido.QueryString);
                 var local = servidor.dados["locais"][(string)pedido.Query["place_id"] ?? ""];
                 return local == null
                     ? Results.Json(new { results = Array.Empty<object>(), status = "ZERO_RESULTS" })
@@ -59,7 +60,8 @@ namespace QuabeLio.Server
             });
             app.MapGet("/maps/api/directions/json", (HttpRequest pedido) =>
             {
-                servidor.Registos.Add("directions " + pedido.QueryString);
+                lock (servidor)
+                    servidor.Registos.Add("directions " + pedido.QueryString);
                 var pontos = new List<double[]> { Coordenadas(pedido.Query["origin"]) };
                 foreach (var paragem in ((string)pedido.Query["waypoints"] ?? "").Split('|', StringSplitOptions.RemoveEmptyEntries))
                 {
