@@ -103,6 +103,14 @@ namespace QuabeLio.Tests
             return t;
         }
 
+        // Logged in as joao with the day started, so the day's buttons are enabled.
+        public static Telefone EntrarComDiaAberto()
+        {
+            Abrir();
+            servidor.AbrirDia("joao");
+            return Entrar(novoServidor: false);
+        }
+
         public static string EsperarEcra(this Telefone t, string texto)
         {
             string ecra = null;

@@ -25,9 +25,7 @@ namespace QuabeLio.Tests
         public void CameraComprimeEEnviaAFotoDoFrete()
         {
             Ambiente.IniciarFtp();
-            Ambiente.Abrir();
-            Ambiente.Servidor.AbrirDia("joao");
-            var telefone = Ambiente.Entrar(novoServidor: false);
+            var telefone = Ambiente.EntrarComDiaAberto();
             telefone.TocarOk("<Frete>");
             telefone.EsperarEcra("OS 40512");
             telefone.TocarOk("<Voltar>");

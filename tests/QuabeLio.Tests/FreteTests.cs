@@ -1,23 +1,14 @@
 using System;
-using QuabeLio.Host;
 using Xunit;
 
 namespace QuabeLio.Tests
 {
     public class FreteTests
     {
-        // Logged in as joao with the day started, so the day's buttons are enabled.
-        static Telefone DiaAberto()
-        {
-            Ambiente.Abrir();
-            Ambiente.Servidor.AbrirDia("joao");
-            return Ambiente.Entrar(novoServidor: false);
-        }
-
         [Fact]
         public void FreteMostraOFreteAtualEGuardaOsDadosDoMapa()
         {
-            var telefone = DiaAberto();
+            var telefone = Ambiente.EntrarComDiaAberto();
             telefone.TocarOk("<Frete>");
             var ecra = telefone.EsperarEcra("OS 40512");
             Assert.Contains("Cerâmicas do Norte", ecra);
@@ -63,7 +54,7 @@ namespace QuabeLio.Tests
         [Fact]
         public void CombustivelEnviaKmQuantidadeEPosicao()
         {
-            var telefone = DiaAberto();
+            var telefone = Ambiente.EntrarComDiaAberto();
             telefone.TocarOk("<Combustível>");
             telefone.EsperarEcra("Litros*");
             telefone.TocarOk("<OK>");

@@ -12,9 +12,7 @@ namespace QuabeLio.Tests
         [Fact]
         public void MapaDoFreteMostraPinosRotaEMotorista()
         {
-            Ambiente.Abrir();
-            Ambiente.Servidor.AbrirDia("joao");
-            var telefone = Ambiente.Entrar(novoServidor: false);
+            var telefone = Ambiente.EntrarComDiaAberto();
             Global.wp = null;
             telefone.TocarOk("<Frete>");
             telefone.EsperarEcra("OS 40512");
