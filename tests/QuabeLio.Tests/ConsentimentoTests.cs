@@ -7,10 +7,12 @@ namespace QuabeLio.Tests
     public class ConsentimentoTests
     {
         [Fact]
-        public void SimAbreOLogin()
+        public void TermosNoNavegadorESimAbreOLogin()
         {
             var telefone = Ambiente.Abrir();
             telefone.EsperarEcra("Uso de dados");
+            var saida = Ambiente.Consola(() => telefone.TocarOk("Termos de Uso do Usuário"));
+            Assert.Contains("[navegador] https://www.norsalia.example/Contrato.html", saida);
             telefone.TocarOk("<Sim>");
             telefone.EsperarEcra("===== Login");
         }
