@@ -231,11 +231,8 @@ namespace QuabeLio.Host
                         return "O botão está desativado";
                     botao.SendClicked();
                     break;
-                case Entry entrada:
-                    entrada.Text = valor;
-                    break;
-                case Editor editor:
-                    editor.Text = valor;
+                case InputView campo:
+                    campo.Text = valor;
                     break;
                 case CheckBox caixa:
                     caixa.IsChecked = !caixa.IsChecked;
