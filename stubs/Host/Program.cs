@@ -37,6 +37,9 @@ while (true)
     if (linha == null)
         break;
     linha = linha.Trim();
+    // An alert that arrived while the console waited for this line: the line answers it.
+    if (alertaAberto == null && telefone.Alertas.TryTake(out proximo))
+        alertaAberto = proximo;
     if (alertaAberto != null)
     {
         var aceitar = alertaAberto.Aceitar != null && (linha == "s" || linha == "sim");
