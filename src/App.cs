@@ -8,7 +8,7 @@ namespace QuabeLio
 {
     public class App : Application
     {
-        // The version the menu shows.
+        // The version of this build, which the update check compares with the versions list.
         public const string Versao = "4.1.13";
 
         static Database database;

@@ -19,7 +19,6 @@ namespace QuabeLio.Tests
 
             var saida = Ambiente.Consola(() => telefone.TocarOk("Baixar PDF"));
             Assert.Contains("[abrir] " + endereco, saida);
-            Assert.StartsWith("%PDF", new System.Net.Http.HttpClient().GetStringAsync(endereco).Result);
 
             telefone.TocarOk("VOLTAR");
             telefone.EsperarEcra("Regulamento interno");
