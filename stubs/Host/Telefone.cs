@@ -62,6 +62,12 @@ namespace QuabeLio.Host
         {
             var app = new App();
             App = app;
+            // The page that MainPage replaces disappears, as a phone's does when its view goes.
+            app.PropertyChanging += (s, e) =>
+            {
+                if (e.PropertyName == nameof(Application.MainPage))
+                    app.MainPage?.SendDisappearing();
+            };
             app.PropertyChanged += (s, e) =>
             {
                 if (e.PropertyName == nameof(Application.MainPage))
