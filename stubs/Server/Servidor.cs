@@ -66,8 +66,10 @@ namespace QuabeLio.Server
                 foreach (var paragem in ((string)pedido.Query["waypoints"] ?? "").Split('|', StringSplitOptions.RemoveEmptyEntries))
                 {
                     var local = servidor.dados["locais"][paragem.Replace("place_id:", "")];
-                    if (local != null)
-                        pontos.Add(new[] { (double)local["lat"], (double)local["lng"] });
+                    // A stop it does not know: no route, as Google answers.
+                    if (local == null)
+                        return Results.Json(new { routes = Array.Empty<object>(), status = "NOT_FOUND" });
+                    pontos.Add(new[] { (double)local["lat"], (double)local["lng"] });
                 }
                 pontos.Add(Coordenadas(pedido.Query["destination"]));
                 return Results.Json(new { routes = new[] { new { overview_polyline = new { points = Codificar(pontos) } } }, status = "OK" });
@@ -259,6 +261,8 @@ namespace QuabeLio.Server
                     return Resultado("<Result>OK</Result>");
 
                 case "Set.Occurence.User":
+                    if (!dados["ocorrencias"].AsObject().SelectMany(p => p.Value.AsArray()).Any(o => (string)o["Ocorrencia"] == Campo(pedido, "Ocorrencia")))
+                        return Resultado(Erro("A ocorrência não existe."));
                     Registos.Add($"Testemunho da ocorrência {Campo(pedido, "Ocorrencia")}: {Campo(pedido, "Nota")}");
                     return Resultado(Ok());
 

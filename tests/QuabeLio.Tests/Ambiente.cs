@@ -1,9 +1,12 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
+using System.Net;
 using System.Net.Sockets;
 using System.IO;
 using System.Linq;
 using System.Threading;
+using System.Threading.Tasks;
 using QuabeLio.Host;
 using QuabeLio.Server;
 using Xunit;
@@ -156,5 +159,51 @@ namespace QuabeLio.Tests
         }
 
         public static void TocarOk(this Telefone t, string texto, string valor = null) => Assert.Null(t.Tocar(texto, valor));
+
+        // A server on this port (0: any) that takes connections and never answers, as over a slow
+        // network, while the steps run; then it goes, and the connections it took are reset.
+        public static void ServidorMudo(int porta, Action<int> passos)
+        {
+            var mudo = new TcpListener(IPAddress.Loopback, porta);
+            mudo.Start();
+            try
+            {
+                passos(((IPEndPoint)mudo.LocalEndpoint).Port);
+            }
+            finally
+            {
+                mudo.Stop();
+            }
+        }
+
+        // Taps while the app waits on the network: the screen still answers.
+        public static string TocarSemBloquear(this Telefone t, string texto)
+        {
+            var ecra = Task.Run(() =>
+            {
+                t.TocarOk(texto);
+                return t.EcraEstavel();
+            });
+            Assert.True(ecra.Wait(TimeSpan.FromSeconds(10)), "O ecrã ficou preso à espera da rede");
+            return ecra.Result;
+        }
+
+        // Runs the steps and checks that nothing the app did meanwhile went unhandled, which
+        // would close the app on a phone.
+        public static void SemErros(this Telefone t, Action passos)
+        {
+            var erros = new List<Exception>();
+            t.Fila.Erro += erros.Add;
+            try
+            {
+                passos();
+                t.EcraEstavel();
+            }
+            finally
+            {
+                t.Fila.Erro -= erros.Add;
+            }
+            Assert.Empty(erros);
+        }
     }
 }

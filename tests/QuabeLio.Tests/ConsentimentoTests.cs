@@ -30,6 +30,8 @@ namespace QuabeLio.Tests
             inicio.Environment["QUABELIO_DADOS"] = Ambiente.Dados;
             using var host = Process.Start(inicio);
             host.StandardInput.WriteLine("3");
+            // The refusal's alert, answered.
+            host.StandardInput.WriteLine("");
             host.StandardInput.Close();
             string saida = host.StandardOutput.ReadToEnd();
             Assert.True(host.WaitForExit(30000));

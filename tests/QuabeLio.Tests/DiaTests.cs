@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Linq;
 using System.Reflection;
 using System.Xml.Linq;
@@ -38,7 +39,16 @@ namespace QuabeLio.Tests
         public void InicioEFimDoDiaAbremEFechamODia()
         {
             var telefone = Ambiente.Entrar();
-            Assert.Equal("Dados registrados com sucesso", Registar(telefone, "<Início dia>"));
+            // A phone in Portuguese, as the drivers' are: the position still goes with decimal points.
+            CultureInfo.DefaultThreadCurrentCulture = new CultureInfo("pt-PT");
+            try
+            {
+                Assert.Equal("Dados registrados com sucesso", Registar(telefone, "<Início dia>"));
+            }
+            finally
+            {
+                CultureInfo.DefaultThreadCurrentCulture = null;
+            }
             var menu = telefone.EsperarEcra("<Fim dia>");
             Assert.Contains("<Início dia> (desativado)", menu);
             Assert.DoesNotContain("<Frete> (desativado)", menu);

@@ -37,15 +37,29 @@ namespace QuabeLio.Tests
             telefone.TocarOk("<Foto>");
             Assert.Contains("(imagem: foto)", telefone.EsperarEcra("<Enviar>\n"));
 
-            foreach (bool outra in new[] { true, false })
-            {
-                telefone.TocarOk("<Enviar>");
-                telefone.ResponderAlerta("Foto enviada com sucesso!");
-                telefone.ResponderAlerta("Deseja enviar outra foto?", outra);
-                var ecra = telefone.EsperarEcra("OS 40512");
-                Assert.Equal(outra, ecra.Contains("<Enviar>\n"));
-                Assert.Equal(outra, ecra.Contains("<Galeria>"));
-            }
+            telefone.TocarOk("<Enviar>");
+            telefone.ResponderAlerta("Foto enviada com sucesso!");
+            telefone.ResponderAlerta("Deseja enviar outra foto?", true);
+            // Another photo, yes: Enviar waits for it.
+            Assert.Contains("<Enviar> (desativado)", telefone.EsperarEcra("<Galeria>"));
+            telefone.TocarOk("<Galeria>");
+            telefone.EsperarEcra("<Enviar>\n");
+
+            // A server that doesn't answer: the screen still does; then the connection drops, and
+            // the driver is told, with Enviar back to try again.
+            Ambiente.PararFtp();
+            Ambiente.ServidorMudo(21, _ => Assert.Contains("<Enviando...> (desativado)", telefone.TocarSemBloquear("<Enviar>")));
+            var erro = telefone.EsperarAlerta();
+            Assert.Equal("Erro", erro.Titulo);
+            erro.Responder(false);
+            Ambiente.IniciarFtp();
+
+            telefone.TocarOk("<Enviar>");
+            telefone.ResponderAlerta("Foto enviada com sucesso!");
+            telefone.ResponderAlerta("Deseja enviar outra foto?", false);
+            var ecra = telefone.EsperarEcra("OS 40512");
+            Assert.DoesNotContain("<Enviar>", ecra);
+            Assert.DoesNotContain("<Galeria>", ecra);
 
             var enviadas = Directory.GetFiles(Ambiente.Ftp, "*_40512.jpeg");
             Assert.Equal(2, enviadas.Length);

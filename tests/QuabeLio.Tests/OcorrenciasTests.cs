@@ -1,3 +1,4 @@
+using QuabeLio.Views.Pages;
 using Xunit;
 
 namespace QuabeLio.Tests
@@ -22,6 +23,26 @@ namespace QuabeLio.Tests
             telefone.ResponderAlerta("Testemunho enviado.");
             telefone.EsperarEcra("Nr: 301");
             Assert.Contains("Testemunho da ocorrência 301: Vi o camião parado & sinalizado", Ambiente.Servidor.Registos);
+
+            // An incident that the service doesn't have: it refuses the note, and the driver is told.
+            telefone.Fila.Invocar(() => telefone.App.MainPage = new TestemunhosPage(999));
+            telefone.TocarOk("Escreva aqui o testemunho", "Outra nota");
+            telefone.TocarOk("<Enviar Testemunho>");
+            telefone.ResponderAlerta("Não foi possível enviar.");
+        }
+
+        [Fact]
+        public void ListaNaoPrendeOEcraEAvisaSeORedeFalhar()
+        {
+            var telefone = Ambiente.Entrar();
+            Ambiente.ServidorMudo(0, porta =>
+            {
+                Global.url = $"http://127.0.0.1:{porta}/Mob.asmx";
+                Assert.Contains("<Nova Ocorrência>", telefone.TocarSemBloquear("<Ocorrências>"));
+            });
+            var alerta = telefone.EsperarAlerta();
+            Assert.Equal("Erro Ocorrências", alerta.Titulo);
+            alerta.Responder(false);
         }
 
         [Fact]

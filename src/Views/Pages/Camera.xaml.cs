@@ -51,6 +51,7 @@ namespace QuabeLio.Views.Pages
                 using (var ms = new MemoryStream())
                 {
                     stream.CopyTo(ms);
+                    stream.Dispose();
                     Global.bytes = ms.ToArray();
 
                     ComprimirImagem(sender, e);
@@ -82,8 +83,8 @@ namespace QuabeLio.Views.Pages
 
                 if (continuar)
                 {
-                    // Reativa o botão para nova foto
-                    enviarbtn.IsEnabled = true;
+                    // O botão volta a ficar ativo com a nova foto
+                    enviarbtn.IsEnabled = false;
                     enviarbtn.Text = "Enviar";
                 }
                 else
@@ -132,20 +133,20 @@ namespace QuabeLio.Views.Pages
                 request.Method = WebRequestMethods.Ftp.UploadFile;
                 request.Credentials = new NetworkCredential(ftpUserName, ftpPassword);
 
-                using (Stream requestStream = request.GetRequestStream())
+                using (Stream requestStream = await request.GetRequestStreamAsync())
                 {
-                    requestStream.Write(imagemBytes, 0, imagemBytes.Length);
+                    await requestStream.WriteAsync(imagemBytes, 0, imagemBytes.Length);
                 }
 
-                using (FtpWebResponse response = (FtpWebResponse)request.GetResponse())
+                using (FtpWebResponse response = (FtpWebResponse)await request.GetResponseAsync())
                 {
                     response.Close(); // Garante que a conexão será fechada corretamente
-                    await Task.CompletedTask;
                 }
             }
             catch (Exception ex)
             {
                 Console.WriteLine($"Erro: {ex.Message}");
+                throw;
             }
         }
 
@@ -170,6 +171,7 @@ namespace QuabeLio.Views.Pages
                 using (var ms = new MemoryStream())
                 {
                     stream.CopyTo(ms);
+                    stream.Dispose();
                     Global.bytes = ms.ToArray();
 
                     ComprimirImagem(sender, e);
@@ -185,8 +187,8 @@ namespace QuabeLio.Views.Pages
 
         private void ComprimirImagem(object sender, EventArgs e)
         {
-            var originalBitmap = SKBitmap.Decode(Global.bytes);
-            var resizedBitmap = new SKBitmap(new SKImageInfo(originalBitmap.Width, originalBitmap.Height));
+            using var originalBitmap = SKBitmap.Decode(Global.bytes);
+            using var resizedBitmap = new SKBitmap(new SKImageInfo(originalBitmap.Width, originalBitmap.Height));
 
             using (var canvas = new SKCanvas(resizedBitmap))
             {

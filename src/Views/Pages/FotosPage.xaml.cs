@@ -99,7 +99,7 @@ namespace QuabeLio.Views.Pages
                 if (fotoStream.CanSeek)
                     fotoStream.Position = 0;
 
-                using (var ftpStream = request.GetRequestStream())
+                using (var ftpStream = await request.GetRequestStreamAsync())
                 {
                     await fotoStream.CopyToAsync(ftpStream);
                 }

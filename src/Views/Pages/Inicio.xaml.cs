@@ -55,8 +55,8 @@ namespace QuabeLio.Views.Pages
                     return false;
                 }
 
-                string latitude = location.Latitude.ToString();
-                string longitude = location.Longitude.ToString();
+                string latitude = location.Latitude.ToString(System.Globalization.CultureInfo.InvariantCulture);
+                string longitude = location.Longitude.ToString(System.Globalization.CultureInfo.InvariantCulture);
                 string celularId = await QuabeLio.Services.DeviceIdentityService.GetDeviceIdAsync();
 
                 movel = SecurityElement.Escape(movel);

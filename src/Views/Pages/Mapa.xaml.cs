@@ -23,13 +23,16 @@ public partial class Mapa : ContentPage
 
     private string _erro_;
     private readonly int intervaloMilissegundos = 5000; // 5 segundos
+    // Held here so that it is not collected; it runs only while the page is shown.
+    private readonly System.Threading.Timer timer;
+    private bool visivel;
 
     public Mapa()
     {
         InitializeComponent();
 
         // Timer para envia localização
-        var timer = new System.Threading.Timer(EnviarLocalizacaoPeriodicamente, null, 0, intervaloMilissegundos);
+        timer = new System.Threading.Timer(EnviarLocalizacaoPeriodicamente, null, 0, intervaloMilissegundos);
 
         LocationService locationService = new();
 
@@ -105,7 +108,10 @@ public partial class Mapa : ContentPage
         string json = await response.Content.ReadAsStringAsync();
 
         var routeData = JsonConvert.DeserializeObject<RouteResponse>(json);
-        // Only the first route's overview line is drawn. Routes must hold at least one entry.
+        // Only the first route's overview line is drawn. With no route (no path, or an error
+        // status) the map keeps its pins alone.
+        if (routeData?.Routes == null || routeData.Routes.Count == 0)
+            return;
         var points = routeData.Routes[0].Overview_polyline.Points;
 
 
@@ -130,8 +136,17 @@ public partial class Mapa : ContentPage
     protected override void OnAppearing()
     {
         base.OnAppearing();
+        visivel = true;
+        timer.Change(0, intervaloMilissegundos);
 
         CriarPins();
+    }
+
+    protected override void OnDisappearing()
+    {
+        base.OnDisappearing();
+        visivel = false;
+        timer.Change(System.Threading.Timeout.Infinite, System.Threading.Timeout.Infinite);
     }
 
 
@@ -163,8 +178,8 @@ public partial class Mapa : ContentPage
             Position = new Position(Global.LatUser, Global.LongUser)
         };
 
-        // Returning true repeats this every 5 seconds. Each call of CriarPins, from the
-        // constructor and from OnAppearing, starts another one.
+        // Repeats every 5 seconds while the page is shown and this pin is still on the map (the
+        // next call of CriarPins replaces it).
         Device.StartTimer(TimeSpan.FromSeconds(5), () =>
         {
             double latitude = Global.LatUser;
@@ -172,9 +187,10 @@ public partial class Mapa : ContentPage
 
             pin3.Position = new Position(latitude, longitude);
 
-            return true; // Continue atualizando
+            return visivel && myMap.Pins.Contains(pin3); // Continue atualizando
         });
 
+        myMap.Pins.Clear();
         myMap.Pins.Add(pin1);
         myMap.Pins.Add(pin2);
         myMap.Pins.Add(pin3);
@@ -198,27 +214,20 @@ public partial class Mapa : ContentPage
         myMap.MoveToRegion(new MapSpan(new Position(centerLatitude, centerLongitude), zoomLevel, zoomLevel));
     }
 
-    private void EnviarLocalizacaoPeriodicamente(object state)
+    private async void EnviarLocalizacaoPeriodicamente(object state)
     {
-        // This runs on a timer thread. If the lookup has not completed yet, this tick leaves the
-        // position unchanged.
-        var getLocTask = Geolocation.GetLastKnownLocationAsync();
+        // This runs on a timer thread, and waits for the lookup to complete.
+        Location? location = await Geolocation.GetLastKnownLocationAsync();
 
-        if (getLocTask.IsCompleted)
+        if (location != null)
         {
-            Location? location = getLocTask.Result;
 
-            if (location != null)
-            {
-
-                Global.LatUser = location.Latitude;
-                Global.LongUser = location.Longitude;
-            }
-            else
-            {
-                Console.WriteLine("Nulo");
-            }
-
+            Global.LatUser = location.Latitude;
+            Global.LongUser = location.Longitude;
+        }
+        else
+        {
+            Console.WriteLine("Nulo");
         }
     }
 }

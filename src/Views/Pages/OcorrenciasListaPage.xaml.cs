@@ -73,12 +73,10 @@ namespace QuabeLio.Views.Pages
             }
         }
 
-        public void CarregarOcorrencias(string tipo, string estado, DateTime dataInicio, DateTime dataFim)
+        public async void CarregarOcorrencias(string tipo, string estado, DateTime dataInicio, DateTime dataFim)
         {
             try
             {
-                Ocorrencias.Clear();
-
                 var soapEnvelopeXml = Sopa.CreateSoapEnvelope(Sopa.Envelope(@"
         <Mob xmlns='http://api.soapservice.example/'>
             <Session>" + Global.Sessao + @"</Session>
@@ -95,15 +93,14 @@ namespace QuabeLio.Views.Pages
                 var webRequest = Sopa.CreateWebRequestPOST(Global.url, "http://api.soapservice.example/Mob");
                 Sopa.InsertSoapEnvelopeIntoWebRequest(soapEnvelopeXml, webRequest);
 
-                var asyncResult = webRequest.BeginGetResponse(null, null);
-                asyncResult.AsyncWaitHandle.WaitOne();
-
                 string result;
-                using (WebResponse webResponse = webRequest.EndGetResponse(asyncResult))
+                using (WebResponse webResponse = await webRequest.GetResponseAsync())
                 using (var reader = new StreamReader(webResponse.GetResponseStream()))
-                    result = reader.ReadToEnd();
+                    result = await reader.ReadToEndAsync();
 
                 var doc = XDocument.Parse(result);
+                // Cleared once the answer is here, so that two loads under way don't both fill the list.
+                Ocorrencias.Clear();
 
                 foreach (var elemNum in doc.Descendants().Where(e => e.Name.LocalName == "Ocorrencia"))
                 {
@@ -135,8 +132,9 @@ namespace QuabeLio.Views.Pages
 
                 Sopa.FecharSoap(webRequest);
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                await DisplayAlert("Erro Ocorrências", ex.Message, "OK");
             }
         }
 

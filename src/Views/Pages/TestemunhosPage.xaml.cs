@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Security;
 using System.Threading.Tasks;
@@ -73,9 +74,8 @@ namespace QuabeLio.Views.Pages
                 using (StreamReader rd = new StreamReader(serviceRes.GetResponseStream()))
                 {
                     XDocument resposta = XDocument.Parse(await rd.ReadToEndAsync());
+                    return (resposta.Descendants("Result").FirstOrDefault()?.Value ?? "OK") == "OK";
                 }
-
-                return true;
             }
             catch (Exception)
             {

@@ -27,9 +27,9 @@ namespace QuabeLio.Views.Pages
             Application.Current.MainPage = new Login();
         }
 
-        private void DeclineButton_Clicked(object sender, EventArgs e)
+        private async void DeclineButton_Clicked(object sender, EventArgs e)
         {
-            DisplayAlert("Recusado", "É preciso aceitar os termos", "OK");
+            await DisplayAlert("Recusado", "É preciso aceitar os termos", "OK");
             // Simplesmente feche o aplicativo se o usuário recusar
 
             Process currentProcess = Process.GetCurrentProcess();
