@@ -2,6 +2,7 @@ using QuabeLio.Models;
 using System;
 using System.Collections.Generic;
 using System.Net;
+using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using System.Xml;
 using System.IO;
@@ -100,7 +101,7 @@ namespace QuabeLio.Services
 
                     string nome = arquivoElem != null ? arquivoElem.InnerText : null;
                     // Se o nome do arquivo começa com "AR " ou "Ar " ou "ar ", transformar para "MAR "
-                    // Se o nome do ficheiro contém um mês do ano, descartar o que vem antes do mês
+                    // Se o nome do ficheiro contém um mês do ano (como palavra), descartar o que vem antes do primeiro
                     if (!string.IsNullOrEmpty(nome))
                     {
                         var nomeUpper = nome.ToUpper();
@@ -114,11 +115,10 @@ namespace QuabeLio.Services
                         int idx = -1;
                         foreach (var mes in meses)
                         {
-                            int tempIdx = nomeUpper.IndexOf(mes);
-                            if (tempIdx >= 0)
+                            Match encontrado = Regex.Match(nomeUpper, $@"(?<!\p{{L}}){mes}(?!\p{{L}})");
+                            if (encontrado.Success && (idx < 0 || encontrado.Index < idx))
                             {
-                                idx = tempIdx;
-                                break;
+                                idx = encontrado.Index;
                             }
                         }
                         if (idx >= 0)

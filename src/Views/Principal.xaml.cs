@@ -10,6 +10,7 @@ using System.Text.RegularExpressions;
 using static System.Net.WebRequestMethods;
 using Newtonsoft.Json.Linq;
 using System.Net.Http;
+using System.Threading.Tasks;
 using Xamarin.Essentials;
 using QuabeLio.Pages;
 
@@ -163,26 +164,25 @@ namespace QuabeLio.Views
                 DisplayAlert("Erro Motorista: ", e.ToString(), "Ok");
             }
         }
-        public async void GetLocationFromPlaceId(string placeId)
+        public async Task GetLocationFromPlaceId(string placeId)
         {
             string apiKey = "YOUR_GOOGLE_MAPS_API_KEY";
             try
             {
-                HttpClient client = new HttpClient();
+                using HttpClient client = new HttpClient();
                 string requestUrl = $"https://maps.googleapis.com/maps/api/geocode/json?place_id={placeId}&key={apiKey}";
 
-                HttpResponseMessage response = await client.GetAsync(requestUrl);
+                using HttpResponseMessage response = await client.GetAsync(requestUrl);
                 response.EnsureSuccessStatusCode();
 
                 string content = await response.Content.ReadAsStringAsync();
                 var json = JObject.Parse(content);
 
                 // Only the first geocode result is used. An empty results array throws and reaches
-                // the catch. A float keeps about seven significant digits, so 38.7223342 becomes
-                // roughly 38.72233.
-                float latitude = (float)json["results"][0]["geometry"]["location"]["lat"];
-                float longitude = (float)json["results"][0]["geometry"]["location"]["lng"];
-                Xamarin.Essentials.Location location = new Xamarin.Essentials.Location { Latitude = (float)latitude, Longitude = (float)longitude };
+                // the catch.
+                double latitude = (double)json["results"][0]["geometry"]["location"]["lat"];
+                double longitude = (double)json["results"][0]["geometry"]["location"]["lng"];
+                Xamarin.Essentials.Location location = new Xamarin.Essentials.Location { Latitude = latitude, Longitude = longitude };
                 Global.locationwp2.Add(location);
             }
             catch (Exception e)
@@ -190,19 +190,18 @@ namespace QuabeLio.Views
                 await DisplayAlert("Erro Localização : ", e.ToString(), "Ok");
             }
         }
-        public void PegarCoordenadas()
+        public async Task PegarCoordenadas()
         {
             XmlDocument soapEnvelopeXml = Sopa.CreateSoapEnvelope(Sopa.Envelope($@"<Mob xmlns='http://api.seltetix.net/'><Session>{Global.Sessao}</Session><job><xml ComId='{Sopa.Guido()}'><Action>Trans.GetIntermediateRoute</Action><Empresa>{Global.Empresa}</Empresa><Sessao>{Global.Sessao}</Sessao><Chave>{Global.ChaveFrete}</Chave><UserID>{Global.Utilizador}</UserID></xml></job></Mob>"));
             HttpWebRequest webRequest = Sopa.CreateWebRequestPOST(Global.url, "http://api.seltetix.net/Mob");
             Sopa.InsertSoapEnvelopeIntoWebRequest(soapEnvelopeXml, webRequest);
-            IAsyncResult asyncResult = webRequest.BeginGetResponse(null, null);
-            asyncResult.AsyncWaitHandle.WaitOne();
+            Task<WebResponse> resposta = webRequest.GetResponseAsync();
             try
             {
                 string xmlResponse;
-                using (StreamReader reader = new StreamReader(webRequest.EndGetResponse(asyncResult).GetResponseStream()))
+                using (StreamReader reader = new StreamReader((await resposta).GetResponseStream()))
                 {
-                    xmlResponse = reader.ReadToEnd();
+                    xmlResponse = await reader.ReadToEndAsync();
                 }
                 // Parse o XML
                 XDocument xmlDoc = XDocument.Parse(xmlResponse);
@@ -233,7 +232,7 @@ namespace QuabeLio.Views
             catch (Exception e)
             {
                 Sopa.FecharSoap(webRequest);
-                DisplayAlert("Erro Coordenadas : ", e.ToString(), "Ok");
+                await DisplayAlert("Erro Coordenadas : ", e.ToString(), "Ok");
             }
         }
         /// <summary>
@@ -307,17 +306,21 @@ namespace QuabeLio.Views
             Application.Current.MainPage = new NavigationPage(new DocumentosPage());
         }
 
-        void Rotaate(object sender, EventArgs e)
+        async void Rotaate(object sender, EventArgs e)
         {
             // Both lists are cleared first so waypoints from an earlier opening of the route are
             // not kept.
             Global.locationwp.Clear();
             Global.locationwp2.Clear();
-            // Fills placeIds, which the loop below reads.
-            PegarCoordenadas();
+            // Fills placeIds, which the loop below reads; they stay null when it failed, and its
+            // alert tells so.
+            await PegarCoordenadas();
+            if (placeIds == null)
+                return;
+            // Each stop is looked up in the route's order, before the route opens.
             foreach (var id in placeIds)
             {
-                GetLocationFromPlaceId(id);
+                await GetLocationFromPlaceId(id);
             }
             Application.Current.MainPage = new RotaAte();
         }
@@ -342,7 +345,7 @@ namespace QuabeLio.Views
 
         void SairClicked(object sender, EventArgs e)
         {
-            System.Diagnostics.Process.GetCurrentProcess().CloseMainWindow();
+            System.Diagnostics.Process.GetCurrentProcess().Kill();
         }
     }
 }

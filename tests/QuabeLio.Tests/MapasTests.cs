@@ -1,8 +1,11 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
+using System.Threading;
 using QuabeLio.Services;
 using QuabeLio.Views;
+using QuabeLio.Views.Pages;
 using Xunit;
 
 namespace QuabeLio.Tests
@@ -24,28 +27,71 @@ namespace QuabeLio.Tests
             Assert.Contains("região: centro 41.14961, -8.61099, raio 80.5 km", mapa);
             Assert.Contains(Ambiente.Servidor.Registos, r => r.StartsWith("directions ?origin=41.14961,%20-8.61099&destination=38.72225,%20-9.13934&key="));
 
+            // The driver's position goes on being followed after a collection.
+            GC.Collect();
+            GC.WaitForPendingFinalizers();
             Environment.SetEnvironmentVariable("QUABELIO_GPS", "40.5,-8.25");
             telefone.EsperarEcra("pino Motorista: 40.5, -8.25");
 
             telefone.TocarOk("<Voltar>");
             telefone.EsperarEcra("OS 40512");
+            // Once the map is gone, the position is no longer read.
+            Environment.SetEnvironmentVariable("QUABELIO_GPS", "39.5,-9.0");
+            Thread.Sleep(6000);
+            Assert.Equal(40.5, Global.LatUser);
+
+            // A stop that the directions service doesn't know: no route, the map keeps its pins.
+            telefone.SemErros(() =>
+            {
+                Global.wp = "[{location: {placeId: \"desconhecido\"}, stopover: true}]";
+                Global.placeIds = new List<string> { "desconhecido" };
+                Global.stopover = new List<string> { "true" };
+                telefone.TocarOk("<Mapa>");
+                mapa = telefone.EsperarEcra("pino Destino: 38.72225, -9.13934");
+                Assert.DoesNotContain("rota de", mapa);
+            });
         }
 
         [Fact]
         public void RotaAteMostraAsParagensDoFrete()
         {
             var telefone = Ambiente.Entrar();
+            // The stops are looked up, in the route's order, before the route opens.
+            List<double> paragensAoAbrir = null;
+            telefone.App.PropertyChanged += (s, e) =>
+            {
+                if (telefone.App.MainPage is RotaAte)
+                    paragensAoAbrir ??= Global.locationwp2.Select(l => l.Latitude).ToList();
+            };
             telefone.TocarOk("<Rota até>");
-            // Each stop is pinned as its look-up returns, in whichever order they do.
-            var paragens = telefone.EsperarEcra("pino Paragem 2: ").Split('\n').Where(l => l.Contains("pino Paragem")).ToList();
-            Assert.Contains(paragens, l => l.EndsWith(": 40.20564, -8.41955"));
-            Assert.Contains(paragens, l => l.EndsWith(": 39.74362, -8.80705"));
+            var rota = telefone.EsperarEcra("pino Paragem 2: ");
+            Assert.Equal(new[] { 40.20564, 39.74362 }, paragensAoAbrir.Select(l => Math.Round(l, 5)));
+            Assert.Contains("pino Paragem 1: 40.20564, -8.41955", rota);
+            Assert.Contains("pino Paragem 2: 39.74362, -8.80705", rota);
             telefone.EsperarEcra("rota de 4 pontos: 41.14961, -8.61099 ; 40.20564, -8.41955 ; 39.74362, -8.80705 ; 38.72225, -9.13934");
             Assert.Contains(Ambiente.Servidor.Registos, r => r.Contains("&waypoints=place_id:coimbra%7Cplace_id:leiria&stopover:true%7Cstopover:true&key="));
             Assert.Contains("geocode ?place_id=leiria&key=YOUR_GOOGLE_MAPS_API_KEY", Ambiente.Servidor.Registos);
 
             telefone.TocarOk("<Voltar>");
             telefone.EsperarEcra("Matrícula:");
+        }
+
+        [Fact]
+        public void RotaAteNaoPrendeOEcraEFicaNoMenuSeARedeFalhar()
+        {
+            var telefone = Ambiente.Entrar();
+            telefone.SemErros(() =>
+            {
+                Ambiente.ServidorMudo(0, porta =>
+                {
+                    Global.url = $"http://127.0.0.1:{porta}/Mob.asmx";
+                    telefone.TocarSemBloquear("<Rota até>");
+                });
+                var alerta = telefone.EsperarAlerta();
+                Assert.Equal("Erro Coordenadas : ", alerta.Titulo);
+                alerta.Responder(false);
+                telefone.EsperarEcra("Matrícula:");
+            });
         }
 
         [Fact]

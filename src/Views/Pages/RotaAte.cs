@@ -5,8 +5,8 @@ using Xamarin.Forms.Maps;
 
 namespace QuabeLio.Views.Pages
 {
-    // The map of the route to the destination through the stops that Principal looks up; each
-    // stop gets its pin as its look-up returns.
+    // The map of the route to the destination through the stops that Principal looks up, in the
+    // route's order, before it opens; each stop gets its pin.
     public class RotaAte : Mapa
     {
         public RotaAte()
