@@ -116,6 +116,9 @@ namespace QuabeLio.Server
                 dados["utilizadores"].AsArray().First(u => (string)u["login"] == login)["inicioDiaAberto"] = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ");
         }
 
+        // Every user's incidents.
+        IEnumerable<JsonNode> Ocorrencias => dados["ocorrencias"].AsObject().SelectMany(p => p.Value.AsArray());
+
         static string Campo(XDocument pedido, string nome) =>
             pedido.Descendants().FirstOrDefault(e => e.Name.LocalName == nome)?.Value ?? "";
 
@@ -248,8 +251,7 @@ namespace QuabeLio.Server
                 case "criar.ocorrencia":
                     if (dados["ocorrencias"][id] == null)
                         dados["ocorrencias"][id] = new JsonArray();
-                    var todas = dados["ocorrencias"].AsObject().SelectMany(p => p.Value.AsArray());
-                    int numero = todas.Select(o => int.Parse((string)o["Ocorrencia"])).DefaultIfEmpty(300).Max() + 1;
+                    int numero = Ocorrencias.Select(o => int.Parse((string)o["Ocorrencia"])).DefaultIfEmpty(300).Max() + 1;
                     dados["ocorrencias"][id].AsArray().Add(new JsonObject
                     {
                         ["Ocorrencia"] = numero.ToString(),
@@ -261,7 +263,7 @@ namespace QuabeLio.Server
                     return Resultado("<Result>OK</Result>");
 
                 case "Set.Occurence.User":
-                    if (!dados["ocorrencias"].AsObject().SelectMany(p => p.Value.AsArray()).Any(o => (string)o["Ocorrencia"] == Campo(pedido, "Ocorrencia")))
+                    if (!Ocorrencias.Any(o => (string)o["Ocorrencia"] == Campo(pedido, "Ocorrencia")))
                         return Resultado(Erro("A ocorrência não existe."));
                     Registos.Add($"Testemunho da ocorrência {Campo(pedido, "Ocorrencia")}: {Campo(pedido, "Nota")}");
                     return Resultado(Ok());
