@@ -38,12 +38,12 @@ namespace QuabeLio.Views
             AplicarEstadoBotoes();
             // The same defaults are applied again here because an exception in GetMenuMot skips
             // its own defaults. Movel is only defaulted here.
-            if (Global.ChaveFrete == "Valor não encontrado" || Global.ChaveFrete == "" || Global.ChaveFrete == null)
+            if (Global.ChaveFrete == Sopa.NaoEncontrado || Global.ChaveFrete == "" || Global.ChaveFrete == null)
             {
                 Global.ChaveFrete = "-";
             }
 
-            if (string.IsNullOrEmpty(Global.Movel) || Global.Movel == "Valor não encontrado")
+            if (string.IsNullOrEmpty(Global.Movel) || Global.Movel == Sopa.NaoEncontrado)
             {
                 Global.Movel = "-";
             }
@@ -111,28 +111,21 @@ namespace QuabeLio.Views
                     xmlResponse = reader.ReadToEnd();
                 }
                 // Parse o XML
-                XDocument xmlDoc = XDocument.Parse(xmlResponse);
+                XDocument.Parse(xmlResponse);
                 // These patterns are non-greedy, and "." does not match a newline, so a value that
                 // spans lines is not found.
-                var pattern = $@"<Inicio>(.*?)</Inicio>";
-                var pattern2 = $@"<Fim>(.*?)</Fim>";
-                var pattern3 = $@"<Chave>(.*?)</Chave>";
-                var pattern4 = $@"<Inicio_Ontem>(.*?)</Inicio_Ontem>";
-                var pattern5 = $@"<Fim_Ontem>(.*?)</Fim_Ontem>";
-                var pattern6 = $@"<Movel>(.*?)</Movel>";
-                var pattern7 = $@"<DataHoraInicio>(.*?)</DataHoraInicio>";
-                Global.InicioDia = Sopa.ExtrairValor(xmlResponse, pattern);
-                Global.FimDia = Sopa.ExtrairValor(xmlResponse, pattern2);
-                Global.ChaveFrete = Sopa.ExtrairValor(xmlResponse, pattern3);
-                Global.InicioDiaOntem = Sopa.ExtrairValor(xmlResponse, pattern4);
-                Global.FimDiaOntem = Sopa.ExtrairValor(xmlResponse, pattern5);
-                Global.Movel = Sopa.ExtrairValor(xmlResponse, pattern6);
-                var dataInicio = Sopa.ExtrairValor(xmlResponse, pattern7);
+                Global.InicioDia = Sopa.ExtrairValor(xmlResponse, "<Inicio>(.*?)</Inicio>");
+                Global.FimDia = Sopa.ExtrairValor(xmlResponse, "<Fim>(.*?)</Fim>");
+                Global.ChaveFrete = Sopa.ExtrairValor(xmlResponse, "<Chave>(.*?)</Chave>");
+                Global.InicioDiaOntem = Sopa.ExtrairValor(xmlResponse, "<Inicio_Ontem>(.*?)</Inicio_Ontem>");
+                Global.FimDiaOntem = Sopa.ExtrairValor(xmlResponse, "<Fim_Ontem>(.*?)</Fim_Ontem>");
+                Global.Movel = Sopa.ExtrairValor(xmlResponse, "<Movel>(.*?)</Movel>");
+                var dataInicio = Sopa.ExtrairValor(xmlResponse, "<DataHoraInicio>(.*?)</DataHoraInicio>");
                 // Reset before parsing, so a missing, "Valor não encontrado" or unparsable
                 // DataHoraInicio leaves the day unblocked.
                 jornadaBloqueada = false;
                 if (!string.IsNullOrWhiteSpace(dataInicio) &&
-                    dataInicio != "Valor não encontrado" &&
+                    dataInicio != Sopa.NaoEncontrado &&
                     DateTime.TryParse(dataInicio, System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.AdjustToUniversal | System.Globalization.DateTimeStyles.AssumeUniversal, out DateTime inicio))
                 {
                     // The block applies from the 16th hour on, since the check is >=. A start of
@@ -143,17 +136,17 @@ namespace QuabeLio.Views
                 // Closed on this path and again in the catch, so the request is closed whether
                 // parsing succeeds or fails.
                 Sopa.FecharSoap(webRequest);
-                if (Global.ChaveFrete == "Valor não encontrado" || Global.ChaveFrete == "" || Global.ChaveFrete == null)
+                if (Global.ChaveFrete == Sopa.NaoEncontrado || Global.ChaveFrete == "" || Global.ChaveFrete == null)
                 {
                     Global.ChaveFrete = "-";
                 }
                 // Defaulting both markers to "0" makes them equal, which AplicarEstadoBotoes reads
                 // as no day open.
-                if (Global.InicioDia == "Valor não encontrado" || Global.InicioDia == "" || Global.InicioDia == null)
+                if (Global.InicioDia == Sopa.NaoEncontrado || Global.InicioDia == "" || Global.InicioDia == null)
                 {
                     Global.InicioDia = "0";
                 }
-                if (Global.FimDia == "Valor não encontrado" || Global.FimDia == "" || Global.FimDia == null)
+                if (Global.FimDia == Sopa.NaoEncontrado || Global.FimDia == "" || Global.FimDia == null)
                 {
                     Global.FimDia = "0";
                 }
@@ -204,23 +197,18 @@ namespace QuabeLio.Views
                     xmlResponse = await reader.ReadToEndAsync();
                 }
                 // Parse o XML
-                XDocument xmlDoc = XDocument.Parse(xmlResponse);
+                XDocument.Parse(xmlResponse);
 
-                var pattern = $@"<X>(.*?)</X>";
-                var pattern2 = $@"<Y>(.*?)</Y>";
-                var pattern3 = $@"<X_>(.*?)</X_>";
-                var pattern4 = $@"<Y_>(.*?)</Y_>";
-                var pattern5 = $@"<Rota>(.*?)</Rota>";
-                Global.x = Sopa.ExtrairValor(xmlResponse, pattern);
-                Global.y = Sopa.ExtrairValor(xmlResponse, pattern2);
-                Global.x_ = Sopa.ExtrairValor(xmlResponse, pattern3);
-                Global.y_ = Sopa.ExtrairValor(xmlResponse, pattern4);
-                Global.wp = Sopa.ExtrairValor(xmlResponse, pattern5);
-                if (Global.wp != null || Global.wp != "Valor não encontrado"|| Global.wp != "[]")
+                Global.x = Sopa.ExtrairValor(xmlResponse, "<X>(.*?)</X>");
+                Global.y = Sopa.ExtrairValor(xmlResponse, "<Y>(.*?)</Y>");
+                Global.x_ = Sopa.ExtrairValor(xmlResponse, "<X_>(.*?)</X_>");
+                Global.y_ = Sopa.ExtrairValor(xmlResponse, "<Y_>(.*?)</Y_>");
+                Global.wp = Sopa.ExtrairValor(xmlResponse, "<Rota>(.*?)</Rota>");
+                if (Global.wp != null || Global.wp != Sopa.NaoEncontrado|| Global.wp != "[]")
                 {
                     placeIds = ExtractPlaceIds(Global.wp);
                 }
-                if (Global.wp != null || Global.wp != "Valor não encontrado" || Global.wp != "[]")
+                if (Global.wp != null || Global.wp != Sopa.NaoEncontrado || Global.wp != "[]")
                 {
                     stopover = ExtractStopover(Global.wp);
                 }

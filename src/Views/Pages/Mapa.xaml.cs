@@ -59,7 +59,7 @@ public partial class Mapa : ContentPage
         string destLong = y_.ToString().Replace(",", ".");
 
         // These sentinel values mean the job has no stops.
-        if (Global.wp == "" || Global.wp == "Valor não encontrado" || Global.wp == "[]")
+        if (Global.wp == "" || Global.wp == Sopa.NaoEncontrado || Global.wp == "[]")
         {
             Global.wp = null;
         }
