@@ -18,7 +18,7 @@ namespace QuabeLio.Views.Pages
         {
             InitializeComponent();
 
-            InicioButton.Clicked += VoltarButton_Clicked;
+            VoltarButton.Clicked += VoltarButton_Clicked;
             enviarbtn.IsEnabled = false;
 
             fotosection.IsVisible = false;

@@ -29,7 +29,7 @@ namespace QuabeLio.Views.Pages
         {
             InitializeComponent();
 
-            InicioButton.Clicked += VoltarButton_Clicked;
+            VoltarButton.Clicked += VoltarButton_Clicked;
 
             Global.Accao = "I";
         }
@@ -63,14 +63,11 @@ namespace QuabeLio.Views.Pages
                 km = SecurityElement.Escape(km);
                 observacoes = SecurityElement.Escape(observacoes);
 
-                string param1 = Sopa.Envelope($@"<Mob xmlns='http://api.mobile-service.example/'><Session>{Global.Sessao}</Session><job><xml ComId='{Sopa.Guido()}'><Action>Trans.Begin</Action><Version>1.0</Version><Query>Debit</Query><Empresa>{Global.Empresa}</Empresa><Session>{Global.Sessao}</Session><VatNumber>{Global.Contribuinte}</VatNumber><KM>{km}</KM><X>{latitude}</X><Y>{longitude}</Y><Movel>{movel}</Movel><Reboque>{reboque}</Reboque><Agua>{agua}</Agua><Gasoleo>{gasoleo}</Gasoleo><Bateria>{bateria}</Bateria><Pneu>{pneu}</Pneu><Observacoes>{observacoes}</Observacoes><User>{Global.Utilizador}</User><Accao>{Global.Accao}</Accao><Contribuinte>{Global.Contribuinte}</Contribuinte><CelularId>{celularId}</CelularId></xml></job></Mob>");
+                string envelope = Sopa.Envelope($@"<Mob xmlns='http://api.mobile-service.example/'><Session>{Global.Sessao}</Session><job><xml ComId='{Sopa.Guido()}'><Action>Trans.Begin</Action><Version>1.0</Version><Query>Debit</Query><Empresa>{Global.Empresa}</Empresa><Session>{Global.Sessao}</Session><VatNumber>{Global.Contribuinte}</VatNumber><KM>{km}</KM><X>{latitude}</X><Y>{longitude}</Y><Movel>{movel}</Movel><Reboque>{reboque}</Reboque><Agua>{agua}</Agua><Gasoleo>{gasoleo}</Gasoleo><Bateria>{bateria}</Bateria><Pneu>{pneu}</Pneu><Observacoes>{observacoes}</Observacoes><User>{Global.Utilizador}</User><Accao>{Global.Accao}</Accao><Contribuinte>{Global.Contribuinte}</Contribuinte><CelularId>{celularId}</CelularId></xml></job></Mob>");
 
-                string m_url = Global.url;
-                string m_method = "http://api.mobile-service.example/Mob";
+                XmlDocument soapEnvelopeXml = Sopa.CreateSoapEnvelope(envelope);
 
-                XmlDocument soapEnvelopeXml = Sopa.CreateSoapEnvelope(param1);
-
-                HttpWebRequest webRequest = Sopa.CreateWebRequestPOST(m_url, m_method);
+                HttpWebRequest webRequest = Sopa.CreateWebRequestPOST(Global.url, "http://api.mobile-service.example/Mob");
                 using (Stream stream = await webRequest.GetRequestStreamAsync())
                 {
                     soapEnvelopeXml.Save(stream);
@@ -358,83 +355,83 @@ namespace QuabeLio.Views.Pages
             }
         }
 
-        private void aguaSimEntry_CheckedChanged(object sender, CheckedChangedEventArgs e)
+        private void aguaSimCheckBox_CheckedChanged(object sender, CheckedChangedEventArgs e)
         {
             aguaSim = e.Value;
             if (e.Value)
             {
                 aguaNao = false;
-                aguaNaoEntry.IsChecked = false;
+                aguaNaoCheckBox.IsChecked = false;
             }
         }
 
-        private void aguaNaoEntry_CheckedChanged(object sender, CheckedChangedEventArgs e)
+        private void aguaNaoCheckBox_CheckedChanged(object sender, CheckedChangedEventArgs e)
         {
             aguaNao = e.Value;
             if (e.Value)
             {
                 aguaSim = false;
-                aguaSimEntry.IsChecked = false;
+                aguaSimCheckBox.IsChecked = false;
             }
         }
 
-        private void gasoleoSimEntry_CheckedChanged(object sender, CheckedChangedEventArgs e)
+        private void gasoleoSimCheckBox_CheckedChanged(object sender, CheckedChangedEventArgs e)
         {
             gasoleoSim = e.Value;
             if (e.Value)
             {
                 gasoleoNao = false;
-                gasoleoNaoEntry.IsChecked = false;
+                gasoleoNaoCheckBox.IsChecked = false;
             }
         }
 
-        private void gasoleoNaoEntry_CheckedChanged(object sender, CheckedChangedEventArgs e)
+        private void gasoleoNaoCheckBox_CheckedChanged(object sender, CheckedChangedEventArgs e)
         {
             gasoleoNao = e.Value;
             if (e.Value)
             {
                 gasoleoSim = false;
-                gasoleoSimEntry.IsChecked = false;
+                gasoleoSimCheckBox.IsChecked = false;
             }
         }
 
-        private void bateriaSimEntry_CheckedChanged(object sender, CheckedChangedEventArgs e)
+        private void bateriaSimCheckBox_CheckedChanged(object sender, CheckedChangedEventArgs e)
         {
             bateriaSim = e.Value;
             if (e.Value)
             {
                 bateriaNao = false;
-                bateriaNaoEntry.IsChecked = false;
+                bateriaNaoCheckBox.IsChecked = false;
             }
         }
 
-        private void bateriaNaoEntry_CheckedChanged(object sender, CheckedChangedEventArgs e)
+        private void bateriaNaoCheckBox_CheckedChanged(object sender, CheckedChangedEventArgs e)
         {
             bateriaNao = e.Value;
             if (e.Value)
             {
                 bateriaSim = false;
-                bateriaSimEntry.IsChecked = false;
+                bateriaSimCheckBox.IsChecked = false;
             }
         }
 
-        private void pneuSimEntry_CheckedChanged(object sender, CheckedChangedEventArgs e)
+        private void pneuSimCheckBox_CheckedChanged(object sender, CheckedChangedEventArgs e)
         {
             pneuSim = e.Value;
             if (e.Value)
             {
                 pneuNao = false;
-                pneuNaoEntry.IsChecked = false;
+                pneuNaoCheckBox.IsChecked = false;
             }
         }
 
-        private void pneuNaoEntry_CheckedChanged(object sender, CheckedChangedEventArgs e)
+        private void pneuNaoCheckBox_CheckedChanged(object sender, CheckedChangedEventArgs e)
         {
             pneuNao = e.Value;
             if (e.Value)
             {
                 pneuSim = false;
-                pneuSimEntry.IsChecked = false;
+                pneuSimCheckBox.IsChecked = false;
             }
         }
     }
