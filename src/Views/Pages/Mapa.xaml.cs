@@ -21,7 +21,7 @@ public partial class Mapa : ContentPage
     private float x_;
     private float y_;
 
-    private string _erro_;
+    private string erro;
     private readonly int intervaloMilissegundos = 5000; // 5 segundos
     // Held here so that it is not collected; it runs only while the page is shown.
     private readonly System.Threading.Timer timer;
@@ -38,11 +38,11 @@ public partial class Mapa : ContentPage
 
         voltarbtn.Clicked += VoltarButton_Clicked;
 
-        _erro_ = "0";
+        erro = "0";
         CriarPins();
         // CriarPins must run before DrawRoute, because it sets x, y, x_ and y_, which the route
         // request uses.
-        if (_erro_ == "0")
+        if (erro == "0")
         {
             DrawRoute(myMap);
         }
@@ -72,10 +72,10 @@ public partial class Mapa : ContentPage
         {
             var placeIds = Global.placeIds;
             var stopOvers = Global.stopover;
-            string concatAll = $"";
+            string concatAll = "";
 
-            string paramPlaceIds = $"place_id:";
-            string paramStopOvers = $"&stopover:";
+            string paramPlaceIds = "place_id:";
+            string paramStopOvers = "&stopover:";
 
             // With ids A and B this builds "place_id:A|place_id:B".
             for (int i = 0; i < placeIds.Count; i++)
@@ -83,7 +83,7 @@ public partial class Mapa : ContentPage
                 paramPlaceIds += placeIds[i];
                 if (i != placeIds.Count - 1)
                 {
-                    paramPlaceIds += $"|place_id:";
+                    paramPlaceIds += "|place_id:";
                 }
             }
 
@@ -92,7 +92,7 @@ public partial class Mapa : ContentPage
                 paramStopOvers += stopOvers[i];
                 if (i != stopOvers.Count - 1)
                 {
-                    paramStopOvers += $"|stopover:";
+                    paramStopOvers += "|stopover:";
                 }
             }
             concatAll += paramPlaceIds + paramStopOvers;
@@ -158,21 +158,21 @@ public partial class Mapa : ContentPage
         x_ = float.Parse(Global.x_, System.Globalization.CultureInfo.InvariantCulture);
         y_ = float.Parse(Global.y_, System.Globalization.CultureInfo.InvariantCulture);
 
-        var pin1 = new CustomPin
+        var pinOrigem = new CustomPin
         {
             Position = new Position(x, y),
             Label = "Origem",
             IconType = "a",
         };
 
-        var pin2 = new CustomPin
+        var pinDestino = new CustomPin
         {
             Position = new Position(x_, y_),
             Label = "Destino",
             IconType = "b",
         };
 
-        var pin3 = new Pin()
+        var pinMotorista = new Pin()
         {
             Label = "Motorista",
             Position = new Position(Global.LatUser, Global.LongUser)
@@ -180,25 +180,22 @@ public partial class Mapa : ContentPage
 
         // Repeats every 5 seconds while the page is shown and this pin is still on the map (the
         // next call of CriarPins replaces it).
-        Device.StartTimer(TimeSpan.FromSeconds(5), () =>
+        Device.StartTimer(TimeSpan.FromMilliseconds(intervaloMilissegundos), () =>
         {
-            double latitude = Global.LatUser;
-            double longitude = Global.LongUser;
+            pinMotorista.Position = new Position(Global.LatUser, Global.LongUser);
 
-            pin3.Position = new Position(latitude, longitude);
-
-            return visivel && myMap.Pins.Contains(pin3); // Continue atualizando
+            return visivel && myMap.Pins.Contains(pinMotorista); // Continue atualizando
         });
 
         myMap.Pins.Clear();
-        myMap.Pins.Add(pin1);
-        myMap.Pins.Add(pin2);
-        myMap.Pins.Add(pin3);
+        myMap.Pins.Add(pinOrigem);
+        myMap.Pins.Add(pinDestino);
+        myMap.Pins.Add(pinMotorista);
 
-        double minLatitude = Math.Min(pin1.Position.Latitude, pin2.Position.Latitude);
-        double maxLatitude = Math.Max(pin1.Position.Latitude, pin2.Position.Latitude);
-        double minLongitude = Math.Min(pin1.Position.Longitude, pin2.Position.Longitude);
-        double maxLongitude = Math.Max(pin1.Position.Longitude, pin2.Position.Longitude);
+        double minLatitude = Math.Min(pinOrigem.Position.Latitude, pinDestino.Position.Latitude);
+        double maxLatitude = Math.Max(pinOrigem.Position.Latitude, pinDestino.Position.Latitude);
+        double minLongitude = Math.Min(pinOrigem.Position.Longitude, pinDestino.Position.Longitude);
+        double maxLongitude = Math.Max(pinOrigem.Position.Longitude, pinDestino.Position.Longitude);
 
         // Calcula o centro do mapa
         double centerLatitude = (minLatitude + maxLatitude) / 2;
@@ -217,7 +214,7 @@ public partial class Mapa : ContentPage
     private async void EnviarLocalizacaoPeriodicamente(object state)
     {
         // This runs on a timer thread, and waits for the lookup to complete.
-        Location? location = await Geolocation.GetLastKnownLocationAsync();
+        Location location = await Geolocation.GetLastKnownLocationAsync();
 
         if (location != null)
         {
