@@ -31,10 +31,10 @@ namespace QuabeLio.Services
             </Mob>"));
             HttpWebRequest webRequest = Sopa.CreateWebRequestPOST(Global.url, "http://api.soapservice.example/Mob");
             Sopa.InsertSoapEnvelopeIntoWebRequest(xmlDoc, webRequest);
-            HttpWebResponse response;
+            WebResponse response;
             try
             {
-                response = (HttpWebResponse)await webRequest.GetResponseAsync();
+                response = await webRequest.GetResponseAsync();
             }
             catch (WebException)
             {
@@ -68,10 +68,10 @@ namespace QuabeLio.Services
             </Mob>"));
             HttpWebRequest webRequest = Sopa.CreateWebRequestPOST(Global.url, "http://api.soapservice.example/Mob");
             Sopa.InsertSoapEnvelopeIntoWebRequest(xmlDoc, webRequest);
-            HttpWebResponse response;
+            WebResponse response;
             try
             {
-                response = (HttpWebResponse)await webRequest.GetResponseAsync();
+                response = await webRequest.GetResponseAsync();
             }
             catch (WebException)
             {

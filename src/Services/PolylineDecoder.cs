@@ -1,4 +1,3 @@
-using System;
 using System.Collections.Generic;
 using Xamarin.Forms.Maps;
 
@@ -14,7 +13,6 @@ namespace QuabeLio.Services
             var poly = new List<Position>();
             int index = 0, len = encodedPoints.Length;
             int lat = 0, lng = 0;
-            char[] temp = encodedPoints.ToCharArray();
             while (index < len)
             {
                 int b;
@@ -22,7 +20,7 @@ namespace QuabeLio.Services
                 int result = 0;
                 do
                 {
-                    b = temp[index++] - 63;
+                    b = encodedPoints[index++] - 63;
                     result |= (b & 0x1f) << shift;
                     shift += 5;
                 } while (b >= 0x20 && index < len);
@@ -34,7 +32,7 @@ namespace QuabeLio.Services
                 result = 0;
                 do
                 {
-                    b = temp[index++] - 63;
+                    b = encodedPoints[index++] - 63;
                     result |= (b & 0x1f) << shift;
                     shift += 5;
                 } while (b >= 0x20 && index < len);
@@ -42,9 +40,7 @@ namespace QuabeLio.Services
                     break;
                 lng += ((result & 1) == 1 ? ~(result >> 1) : (result >> 1));
 
-                double p_lat = Convert.ToDouble(lat) / 1E5;
-                double p_lng = Convert.ToDouble(lng) / 1E5;
-                poly.Add(new Position(p_lat, p_lng));
+                poly.Add(new Position(lat / 1E5, lng / 1E5));
             }
             return poly;
         }

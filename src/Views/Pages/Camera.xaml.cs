@@ -138,7 +138,7 @@ namespace QuabeLio.Views.Pages
                     await requestStream.WriteAsync(imagemBytes, 0, imagemBytes.Length);
                 }
 
-                using (FtpWebResponse response = (FtpWebResponse)await request.GetResponseAsync())
+                using (WebResponse response = await request.GetResponseAsync())
                 {
                     response.Close(); // Garante que a conexão será fechada corretamente
                 }

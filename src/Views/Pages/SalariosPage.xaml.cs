@@ -53,8 +53,7 @@ namespace QuabeLio.Views.Pages
             if (documento != null)
             {
                 // Desseleciona o item
-                var collectionView = (CollectionView)sender;
-                collectionView.SelectedItem = null;
+                ((CollectionView)sender).SelectedItem = null;
 
                 if (!string.IsNullOrEmpty(documento.Url))
                 {

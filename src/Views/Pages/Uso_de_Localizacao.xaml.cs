@@ -32,10 +32,8 @@ namespace QuabeLio.Views.Pages
             await DisplayAlert("Recusado", "É preciso aceitar os termos", "OK");
             // Simplesmente feche o aplicativo se o usuário recusar
 
-            Process currentProcess = Process.GetCurrentProcess();
-
             // Encerrar o processo atual para fechar o app
-            currentProcess.Kill();
+            Process.GetCurrentProcess().Kill();
 
 
         }
@@ -50,9 +48,9 @@ namespace QuabeLio.Views.Pages
 
                 await Browser.OpenAsync(uri, BrowserLaunchMode.SystemPreferred);
                 }
-                catch (Exception v)
+                catch (Exception ex)
                 {
-                  await DisplayAlert("Erro  Contrato: ", v.Message, "Ok");
+                  await DisplayAlert("Erro  Contrato: ", ex.Message, "Ok");
                 }
         }
 
