@@ -175,8 +175,7 @@ namespace QuabeLio.Views
                 // the catch.
                 double latitude = (double)json["results"][0]["geometry"]["location"]["lat"];
                 double longitude = (double)json["results"][0]["geometry"]["location"]["lng"];
-                Xamarin.Essentials.Location location = new Xamarin.Essentials.Location { Latitude = latitude, Longitude = longitude };
-                Global.locationwp2.Add(location);
+                Global.locationwp2.Add(new Xamarin.Essentials.Location { Latitude = latitude, Longitude = longitude });
             }
             catch (Exception e)
             {
